@@ -1,4 +1,5 @@
 using CERTENROLLLib;
+using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;

@@ -223,7 +223,7 @@ namespace WalkMateService
                this.ProcessDeviceConnect(adapter);
                break;
 
-            case AdapterEventType.Disconnect:
+            case AdapterEventType.Disconnected:
                this.ProcessDeviceDisconnect(adapter);
                break;
 
