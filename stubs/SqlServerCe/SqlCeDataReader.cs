@@ -32,6 +32,7 @@ namespace System.Data.SqlServerCe
         public override string GetDataTypeName(int ordinal) { return _inner.GetDataTypeName(ordinal); }
         public override Type GetFieldType(int ordinal) { return _inner.GetFieldType(ordinal); }
         public override bool IsDBNull(int ordinal) { return _inner.IsDBNull(ordinal); }
+        public override DataTable GetSchemaTable() { return _inner.GetSchemaTable(); }
         public override IEnumerator GetEnumerator() { return new DbEnumerator(this); }
 
         public override object GetValue(int ordinal)
