@@ -54,6 +54,7 @@ namespace WalkMate.Tests
             internal XElement Reply;
             internal BlockingCollection<XElement> Messages = new BlockingCollection<XElement>();
             internal bool Closed;
+            internal bool AutoAck = true;
 
             internal Client(string login, string password)
             {
@@ -73,12 +74,20 @@ namespace WalkMate.Tests
                 XElement m;
                 while (Messages.TryTake(out m, seconds * 1000))
                 {
-                    if (m.Name == "e")
+                    if (m.Name == "e" && AutoAck)
                         Socket.Send(new XElement("ea", m.Element("ack").Value));
                     if (m.Name == name)
                         return m;
                 }
                 throw new TimeoutException("No " + name + " message.");
+            }
+
+            /// <summary>Waits for a pushed event of that type.</summary>
+            internal XElement Event(string type, int seconds = 20)
+            {
+                XElement e;
+                while ((e = Next("e", seconds)).Element("type").Value != type) { }
+                return e;
             }
 
             /// <summary>Sends a command with a fresh ack and waits for its reply.</summary>
