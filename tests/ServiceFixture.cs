@@ -31,7 +31,7 @@ namespace WalkMate.Tests
             DataFolder = Path.Combine(Path.GetTempPath(), "wm-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataFolder);
-            Program.CreateSettingsKey();
+            WalkMateService.Program.CreateSettingsKey();
             Service = new TestService();
             Service.Start();
         }

@@ -54,7 +54,7 @@ namespace WalkMate
               String type = xe.Element("type").Value;
               switch (type)
               {
-                case "DeviceDisconnect":
+                case "DeviceDisconnected":
                 case "DeviceConnectionFail":
                   // Only a loss of the adapter named in the start message cancels the dialog.
                   // Events from other adapters are ignored.
