@@ -82,8 +82,15 @@ namespace WalkMate.Tests
 
         public void Dispose()
         {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToArray())
-                f.BeginInvoke((Action)(() => f.Close()));
+            // The topmost form first, so that each modal form returns before the one under it closes.
+            for (int i = 0; i < 10 && !_ended.IsSet; i++)
+            {
+                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                if (top == null) break;
+                top.BeginInvoke((Action)(() => top.Close()));
+                _ended.Wait(0);
+                WaitUntil(() => !top.Visible || _ended.IsSet, "closing " + top.Name);
+            }
             _ended.Wait(20000);
         }
     }
