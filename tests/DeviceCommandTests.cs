@@ -72,6 +72,7 @@ namespace WalkMate.Tests
 
                 Guid device = Guid.Parse(Ok(c.Command(new XElement("devreg", new XElement("number", number), new XElement("name", "Жезл")))).Element("uuid").Value);
                 Assert.Equal("false", c.Command(new XElement("devreg", new XElement("number", number), new XElement("name", "Ещё"))).Element("status").Value);
+                Ok(c.Command(new XElement("init")));
 
                 string name = "Маршрут " + number;
                 Ok(c.Command(new XElement("routeadd", new XElement("route", new XElement("name", name), read.Elements("pass")))));
@@ -86,8 +87,9 @@ namespace WalkMate.Tests
                 Ok(c.Command(new XElement("devnum", new XElement("number", number + 1))));
                 Assert.Equal(device, _f.Service._db.DeviceByNumber(number + 1).UUID);
                 Ok(c.Command(new XElement("processed")));
-                Assert.Equal(new[] { "Загружен маршрут", "Инициализирован жезл", "Зарегистрирован жезл", "Изменён номер жезла" }.OrderBy(x => x),
-                    _f.Service._db.GetDeviceEvents(device, start, DateTime.UtcNow.AddMinutes(1)).Elements("event").Select(e => e.Element("type").Value).Distinct().OrderBy(x => x));
+                // Registered, initialised by init, route added (initialising it again), number changed.
+                Assert.Equal(new[] { "Зарегистрирован жезл", "Инициализирован жезл", "Загружен маршрут", "Инициализирован жезл", "Изменён номер жезла" },
+                    _f.Service._db.GetDeviceEvents(device, start, DateTime.UtcNow.AddMinutes(1)).Elements("event").Select(e => e.Element("type").Value));
 
                 // The wand goes away, then comes back with its memory overflowed.
                 wand.Stop();

@@ -19,8 +19,8 @@ namespace WalkMate.Tests
     {
         internal class TestService : WMService
         {
-            internal void Start() { OnStart(new string[0]); }
-            internal void Stop() { OnStop(); }
+            internal void StartService() { OnStart(new string[0]); }
+            internal void StopService() { OnStop(); }
         }
 
         internal TestService Service;
@@ -33,12 +33,12 @@ namespace WalkMate.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataFolder);
             WalkMateService.Program.CreateSettingsKey();
             Service = new TestService();
-            Service.Start();
+            Service.StartService();
         }
 
         public void Dispose()
         {
-            Service.Stop();
+            Service.StopService();
         }
 
         internal static string Hash(string password)
