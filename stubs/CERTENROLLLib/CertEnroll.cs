@@ -93,7 +93,7 @@ namespace CERTENROLLLib
 
         public void InitializeFromString(AlternativeNameType type, string strValue)
         {
-            Name = new GeneralName((int)type == 3 ? GeneralName.DnsName : GeneralName.IPAddress, strValue);
+            Name = new GeneralName(type == AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME ? GeneralName.DnsName : GeneralName.IPAddress, strValue);
         }
 
         public void InitializeFromRawData(AlternativeNameType type, EncodingType encoding, string strRawData)

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.Common;
-using System.Globalization;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -57,7 +56,7 @@ namespace System.Data.SqlServerCe
                 else if (v is DateTime) { p.DbType = DbType.String; p.Value = SqlCeSql.FormatDate((DateTime)v); }
                 else if (v is uint || v is ulong || v is ushort) { p.DbType = DbType.Int64; p.Value = Convert.ToInt64(v); }
             }
-            List<string> rebuild = SqlCeSql.Translate(CommandText, _inner.Parameters, out string sql);
+            List<string> rebuild = SqlCeSql.Translate(CommandText, out string sql);
             if (rebuild != null)
             {
                 Rebuild(rebuild[0], rebuild[1], rebuild[2]);

@@ -1,7 +1,6 @@
 // Part of the SQL Server Compact stand-in (see SqlCeConnection.cs): the rewriting of SQL Server
 // Compact's dialect into SQLite's.
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -14,6 +13,8 @@ namespace System.Data.SqlServerCe
         private static readonly Regex Unique = new Regex(@"^UNIQUE(\s+NONCLUSTERED)?\s*(\(.*\))$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex DatePart = new Regex(@"DATEPART\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
         private static readonly Regex Convert = new Regex(@"\bCONVERT\s*\(\s*(\w+(\s*\([\d\s,]*\))?)\s*,", RegexOptions.IgnoreCase);
+        private static readonly Dictionary<string, string> DateParts = new Dictionary<string, string> {
+            { "year", "1, 4" }, { "month", "6, 2" }, { "day", "9, 2" }, { "hour", "12, 2" }, { "minute", "15, 2" }, { "second", "18, 2" } };
         private static readonly Regex Top = new Regex(@"\bTOP\s*\(", RegexOptions.IgnoreCase);
 
         internal static string FormatDate(DateTime d)
@@ -26,7 +27,7 @@ namespace System.Data.SqlServerCe
         /// foreign key returns the table, the column (null for a table constraint) and the clause
         /// to put into the table's definition instead.
         /// </summary>
-        internal static List<string> Translate(string text, DbParameterCollection parameters, out string sql)
+        internal static List<string> Translate(string text, out string sql)
         {
             sql = Functions(text.Replace("ROWGUIDCOL", ""));
             Match m = Alter.Match(sql);
@@ -87,19 +88,16 @@ namespace System.Data.SqlServerCe
             sql = Regex.Replace(sql, @"NEWID\s*\(\s*\)", "randomblob(16)", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"GETDATE\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')", RegexOptions.IgnoreCase);
             sql = Rewrite(sql, Convert, (m, arg) => "CAST(" + arg + " AS " + m.Groups[1].Value + ")");
+            // Dates are stored as text, "yyyy-MM-dd HH:mm:ss.fffffff", and their parts are read from it
+            // as they stand (the fraction cut to milliseconds, not rounded).
             return Rewrite(sql, DatePart, (m, arg) =>
             {
-                switch (m.Groups[1].Value.ToLowerInvariant())
-                {
-                    case "year": return "CAST(strftime('%Y', " + arg + ") AS INTEGER)";
-                    case "month": return "CAST(strftime('%m', " + arg + ") AS INTEGER)";
-                    case "day": return "CAST(strftime('%d', " + arg + ") AS INTEGER)";
-                    case "hour": return "CAST(strftime('%H', " + arg + ") AS INTEGER)";
-                    case "minute": return "CAST(strftime('%M', " + arg + ") AS INTEGER)";
-                    case "second": return "CAST(strftime('%S', " + arg + ") AS INTEGER)";
-                    case "millisecond": return "CAST(substr(strftime('%f', " + arg + "), 4) AS INTEGER)";
-                    default: throw new SqlCeException("DATEPART " + m.Groups[1].Value + " is not supported.");
-                }
+                string part = m.Groups[1].Value.ToLowerInvariant(), at;
+                if (part == "millisecond")
+                    return "CAST(substr((" + arg + ") || '000', 21, 3) AS INTEGER)";
+                if (!DateParts.TryGetValue(part, out at))
+                    throw new SqlCeException("DATEPART " + m.Groups[1].Value + " is not supported.");
+                return "CAST(substr(" + arg + ", " + at + ") AS INTEGER)";
             });
         }
 
