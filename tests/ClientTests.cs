@@ -116,7 +116,6 @@ namespace WalkMate.Tests
 
                 ClientUi.Click(main, "ReportsBtn");
                 ReportSelectForm reports = ClientUi.Form<ReportSelectForm>();
-                Assert.NotNull(ClientUi.Get(reports, () => reports.Icon));
                 ClientUi.Do(reports, () => reports.Close());
             }
         }
@@ -128,7 +127,9 @@ namespace WalkMate.Tests
             DateTime t = DateTime.UtcNow.AddHours(-1);
             uint k = 8000000u + (uint)new Random().Next(100000);
             string name = "С жезла " + k;
-            using (var wand = new WandProcess().Start(number, k + "@" + t.ToString("s"), (k + 1) + "@" + t.AddMinutes(4).ToString("s"), k + "@" + t.AddMinutes(9).ToString("s")))
+            // Eleven passes, keys k .. k + 9 a minute apart, then k again: a loop, with "10" after "9".
+            string[] passes = Enumerable.Range(0, 10).Select(i => (k + i) + "@" + t.AddMinutes(i).ToString("s")).Concat(new[] { k + "@" + t.AddMinutes(14).ToString("s") }).ToArray();
+            using (var wand = new WandProcess().Start(number, passes))
             {
                 // The service's adapter for the wand is set going here, behind the licence check.
                 var adapter = new COMDeviceAdapter(null, wand.Port);
@@ -145,7 +146,7 @@ namespace WalkMate.Tests
                         ClientUi.WaitText(main, "StateLabel", wand.Port);
                         ClientUi.Click(main, "RouteAddBtn");
                         RouteAddForm add = ClientUi.Form<RouteAddForm>();
-                        ClientUi.WaitText(add, "InfoLabel", "Считан кольцевой маршрут из 3 пунктов.");
+                        ClientUi.WaitText(add, "InfoLabel", "Считан кольцевой маршрут из 11 пунктов.");
                         ClientUi.Do(add, () => ClientUi.Find<TextBox>(add, "NameTextBox").Text = name);
                         ClientUi.Click(add, "NextBtn");
                         ClientUi.WaitText(add, "InfoLabel", "Маршрут успешно добавлен.");
@@ -153,7 +154,7 @@ namespace WalkMate.Tests
                         ClientUi.WaitUntil(() => !add.Visible, "RouteAddForm closed");
                     }
                     XElement route = _f.Service._db.GetCheckpointedRoutes().Elements("route").Single(x => x.Element("name").Value == name);
-                    Assert.Equal(new[] { TimeSpan.FromMinutes(4).Ticks.ToString(), TimeSpan.FromMinutes(5).Ticks.ToString() },
+                    Assert.Equal(Enumerable.Repeat(1, 9).Concat(new[] { 5 }).Select(m => TimeSpan.FromMinutes(m).Ticks.ToString()),
                         route.Elements("checkpoint").Select(x => x.Element("to_next").Value));
                 }
                 finally

@@ -91,12 +91,16 @@ namespace WalkMate.Tests
                 Assert.Equal(new[] { "Зарегистрирован жезл", "Инициализирован жезл", "Загружен маршрут", "Инициализирован жезл", "Изменён номер жезла" },
                     _f.Service._db.GetDeviceEvents(device, start, DateTime.UtcNow.AddMinutes(1)).Elements("event").Select(e => e.Element("type").Value));
 
-                // The wand goes away, then comes back with its memory overflowed.
+                // The processed wand goes away: its session is complete, logged as normal with the wand.
                 wand.Stop();
-                c.Event("DeviceDisconnected");
-                Assert.Contains(Events(start), e => e.Element("type").Value == "Отключён жезл");
-                wand.Start(number, Enumerable.Range(1, 33).Select(k => k + "@" + At(t)).ToArray());
+                c.Event("DeviceCompletedForSession");
+                XElement gone = _f.Service._db.GetDeviceEvents(device, start, DateTime.UtcNow.AddMinutes(1)).Elements("event").Last();
+                Assert.Equal("Отключён жезл|Норма", gone.Element("type").Value + "|" + gone.Element("state").Value);
+
+                // It comes back with its ring just full (marker back at 0), the last pass on a low battery.
+                wand.Start(number, Enumerable.Range(1, 32).Select(k => k + "@" + At(t) + (k == 32 ? "!" : "")).ToArray());
                 c.Event("DeviceBadLicense");
+                Assert.Equal("Low", Ok(c.Command(new XElement("devinfo"))).Element("devinfo").Element("battery").Value);
                 Assert.Equal("Память жезла переполнена", c.Command(new XElement("routeread")).Element("exception").Value);
             }
         }

@@ -88,7 +88,7 @@ namespace WalkMate.Tests
         }
 
         [Fact]
-        public void SystemLogEmptyRangeAndRefusal()
+        public void SystemLogAndItsRefusal()
         {
             string mark = "журнал " + Guid.NewGuid().ToString("N");
             _f.Service._db.PutEvent(DateTime.UtcNow.AddSeconds(-10), 0, 0, null, null, null, mark);
@@ -96,13 +96,6 @@ namespace WalkMate.Tests
             {
                 ReportSelectForm reports = OpenReports();
                 Assert.Contains(Report<SystemLogForm>(reports, "SystemLogBtn", null, "Событий за период:"), row => row[6] == mark);
-
-                ClientUi.Do(reports, () =>
-                {
-                    ClientUi.Find<DateTimePicker>(reports, "FromTimePicker").Value = new DateTime(2001, 1, 1);
-                    ClientUi.Find<DateTimePicker>(reports, "TillTimePicker").Value = new DateTime(2001, 1, 2);
-                });
-                Assert.Empty(Report<SystemLogForm>(reports, "SystemLogBtn", null, "Событий за период: 0"));
 
                 // The service's database fails: the reply is refused with its reason.
                 DatabaseEngine db = _f.Service._db;

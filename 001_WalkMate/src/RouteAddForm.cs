@@ -83,7 +83,7 @@ namespace WalkMate
                     // _route is set only when passes exist, and only then is NextBtn enabled, so
                     // the add step never runs without it.
                     _route = xe;
-                    var elements = xe.Elements("pass").OrderBy(item => item.Element("order").Value);
+                    var elements = xe.Elements("pass").OrderBy(item => int.Parse(item.Element("order").Value));
 
                     // A ring route starts and ends at the same point. A single pass counts as
                     // linear even though its first and last point coincide.

@@ -54,16 +54,16 @@ namespace WalkMateService
             // Вызывает событие устройства.
             try
             {
-                // A disconnect clears the tag and the processed flag before handlers run, so
-                // handlers already see the reset state.
+                // Exceptions from handlers are logged and not passed to the caller.
+                if (OnEvent != null) OnEvent(a, e);       // Вызывает событие, только если к нему подключились.
+                // A disconnect clears the tag and the processed flag after the handlers have run,
+                // so they still see the wand that went away.
                 if (e.EventType == AdapterEventType.Disconnected)
                 {
                     // Устройство отключилось - сбрасывает вспомогательные данные.
                     _devicetag = null;
                     _deviceprocessed = false;
                 }
-                // Exceptions from handlers are logged and not passed to the caller.
-                if (OnEvent != null) OnEvent(a, e);       // Вызывает событие, только если к нему подключились.
             }
             catch(Exception k) { Log("Ошибка при вызове обработчика события.", k, false); }
         }

@@ -308,7 +308,7 @@ namespace WalkMateService
                             int events = em.Address / 8;
                             if (em.Overflow)
                                 bt = inuse.ReadBatteryState(
-                                    (em.Address == 0) ? ((ushort)0x7FFF) : ((ushort)(em.Address - 8)),
+                                    (em.Address == 0) ? ((ushort)((size - 1) * 8)) : ((ushort)(em.Address - 8)),
                                     dc.MaskFlag);
                             else if (em.Address != 0)
                                 bt = inuse.ReadBatteryState(

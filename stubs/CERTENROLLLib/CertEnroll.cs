@@ -21,16 +21,16 @@ using Org.BouncyCastle.X509;
 namespace CERTENROLLLib
 {
     public enum X500NameFlags { XCN_CERT_NAME_STR_NONE = 0 }
-    public enum X509KeySpec { XCN_AT_NONE = 0, XCN_AT_KEYEXCHANGE = 1, XCN_AT_SIGNATURE = 2 }
-    public enum X509PrivateKeyExportFlags { XCN_NCRYPT_ALLOW_EXPORT_NONE = 0, XCN_NCRYPT_ALLOW_EXPORT_FLAG = 1 }
+    public enum X509KeySpec { XCN_AT_SIGNATURE = 2 }
+    public enum X509PrivateKeyExportFlags { XCN_NCRYPT_ALLOW_EXPORT_FLAG = 1 }
     public enum ObjectIdGroupId { XCN_CRYPT_HASH_ALG_OID_GROUP_ID = 1 }
     public enum ObjectIdPublicKeyFlags { XCN_CRYPT_OID_INFO_PUBKEY_ANY = 0 }
     public enum AlgorithmFlags { AlgorithmFlagsNone = 0 }
     public enum AlternativeNameType { XCN_CERT_ALT_NAME_DNS_NAME = 3, XCN_CERT_ALT_NAME_IP_ADDRESS = 8 }
     public enum EncodingType { XCN_CRYPT_STRING_BASE64 = 1 }
-    public enum X509CertificateEnrollmentContext { ContextUser = 1, ContextMachine = 2 }
-    public enum InstallResponseRestrictionFlags { AllowNone = 0, AllowUntrustedCertificate = 2 }
-    public enum PFXExportOptions { PFXExportEEOnly = 0, PFXExportChainNoRoot = 1, PFXExportChainWithRoot = 2 }
+    public enum X509CertificateEnrollmentContext { ContextMachine = 2 }
+    public enum InstallResponseRestrictionFlags { AllowUntrustedCertificate = 2 }
+    public enum PFXExportOptions { PFXExportEEOnly = 0, PFXExportChainWithRoot = 2 }
 
     [Flags]
     public enum X509KeyUsageFlags
