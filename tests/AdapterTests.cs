@@ -20,7 +20,9 @@ namespace WalkMate.Tests
         [Fact]
         public void AdapterReadsAndInitialisesTheWand()
         {
-            using (var wand = new WandProcess().Start(42, "3000000001@2026-03-05T10:07", "17@2026-03-05T22:59!"))
+            int year = DateTime.UtcNow.Year;
+            // The first pass was last year: its year is rebuilt from the stored offset.
+            using (var wand = new WandProcess().Start(42, "3000000001@" + (year - 1) + "-03-05T10:07", "17@" + year + "-03-05T22:59!"))
             {
                 var adapter = new COMDeviceAdapter(null, wand.Port);
                 var events = new BlockingCollection<AdapterEventType>();
@@ -38,9 +40,17 @@ namespace WalkMate.Tests
                 Assert.True(Math.Abs((adapter.ReadClockState().ClockValue - DateTime.UtcNow).TotalMinutes) < 2);
                 DeviceEventEntry[] read = adapter.ReadEvents();
                 Assert.Equal(new uint[] { 3000000001, 17 }, read.Select(x => x.KeyNumber));
-                Assert.Equal(new DateTime(DateTime.UtcNow.Year, 3, 5, 22, 59, 0), read[1].DateTime);
+                Assert.Equal(new[] { new DateTime(year - 1, 3, 5, 10, 7, 0), new DateTime(year, 3, 5, 22, 59, 0) }, read.Select(x => x.DateTime));
                 Assert.Equal(DeviceBatteryState.OK, adapter.ReadBatteryState(0, false));
                 Assert.Equal(DeviceBatteryState.Low, adapter.ReadBatteryState(8, false));
+
+                // In 12-hour mode noon is written as 12 with the PM bit, and read back as noon.
+                DeviceClockState clock = adapter.ReadClockState();
+                clock.RawData[4] |= 0x80;
+                clock.ClockValue = new DateTime(year, 3, 5, 12, 30, 0, DateTimeKind.Utc);
+                Assert.Equal(0xD2, clock.RawData[4]);
+                Assert.True(adapter.WriteClockState(clock));
+                Assert.Equal(12, adapter.ReadClockState().ClockValue.Hour);
 
                 DateTime init = adapter.InitDevice();
                 Assert.Equal(init, adapter.ReadInitDateTime());

@@ -67,10 +67,12 @@ namespace WalkMate.Tests
         public void LoginEditSectorAndOpenReports()
         {
             Guid s = Guid.NewGuid(), r = Guid.NewGuid(), p = Guid.NewGuid();
-            string name = "Сектор " + s.ToString("N").Substring(0, 6);
+            string name = "Сектор " + s.ToString("N").Substring(0, 6), other = name + " б";
             Func<int, int, XElement> rts = (n, x) => new XElement("rts", new XElement("sector_uuid", s), new XElement("route_uuid", r),
                 new XElement("vertex_number", n), new XElement("x", x), new XElement("y", 50), new XElement("checkpoint_uuid", n == 0 ? (Guid?)p : null));
             _f.Service._db.UploadSector(new XElement("sectorup", new XElement("uuid", s), new XElement("name", name),
+                new XElement("image", Png()), new XElement("image_scale_factor", 1)));
+            _f.Service._db.UploadSector(new XElement("sectorup", new XElement("uuid", Guid.NewGuid()), new XElement("name", other),
                 new XElement("image", Png()), new XElement("image_scale_factor", 1)));
             _f.Service._db.UploadRoute(new XElement("routeup", new XElement("uuid", r), new XElement("name", "Вокруг склада"), new XElement("loop", false),
                 new XElement("checkpoint", new XElement("uuid", p), new XElement("name", "Дверь"), new XElement("key_number", 7000000 + new Random().Next(100000))),
@@ -113,6 +115,15 @@ namespace WalkMate.Tests
                 Assert.Equal(new[] { "20", "180" }, new[] { saved[0], saved[2] }.Select(x => x.Element("x").Value));
                 Assert.Equal("80", saved[2].Element("y").Value);
                 Assert.Equal(p.ToString(), saved[0].Element("checkpoint_uuid").Value);
+
+                // The route's first vertex can be deleted too.
+                Menu(main, vertices[0], "DeleteItem");
+                ClientUi.Click(main, "SaveBtn");
+                ClientUi.WaitUntil(() => _f.Service._db.GetRouteMapData().Elements("rts").Count(x => x.Element("sector_uuid").Value == s.ToString()) == 2, "first vertex deleted");
+                // Another sector shown: every vertex of this one is disposed.
+                var shown = ClientUi.Get(main, () => sector.Controls.OfType<GraphicSector.RouteVertex>().ToArray());
+                ClientUi.Do(main, () => tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text == other));
+                Assert.All(shown, v => Assert.True(v.IsDisposed));
 
                 ClientUi.Click(main, "ReportsBtn");
                 ReportSelectForm reports = ClientUi.Form<ReportSelectForm>();

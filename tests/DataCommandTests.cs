@@ -46,7 +46,9 @@ namespace WalkMate.Tests
                 Ok(c.Command(User(u, "ivanov" + u.ToString("N").Substring(0, 6), ServiceFixture.Hash("secret"), false)));
                 XElement listed = c.Command(new XElement("getusers")).Elements("user").Single(x => x.Element("uuid").Value == u.ToString());
                 Assert.StartsWith("ivanov", listed.Element("login").Value);
-                Assert.Equal(ServiceFixture.Hash("secret"), listed.Element("password").Value);
+                Assert.Equal("", listed.Element("password").Value);
+                // Edited without a password, the user keeps the stored one.
+                Ok(c.Command(User(u, listed.Element("login").Value, "", false)));
 
                 Guid d = _f.Service._db.AddDevice(100 + new Random().Next(100000), "Жезл пользователя");
                 Ok(c.Command(new XElement("devassign", new XElement("device", d), new XElement("user", u), new XElement("password", ServiceFixture.Hash("secret")))));

@@ -70,9 +70,17 @@ namespace WalkMate.Tests
                 Ok(c.Command(new XElement("init")));
                 Assert.Contains(Events(start), e => e.Element("state").Value == "Чужой жезл" && e.Element("misc_info").Value == wand.Port + ", номер жезла - " + number);
 
+                // A route read from a wand not yet registered is added all the same.
+                Ok(c.Command(new XElement("routeadd", new XElement("route", new XElement("name", "Без регистрации " + number),
+                    new XElement("pass", new XElement("order", 0), new XElement("time", t), new XElement("point", 9000 + number))))));
+
                 Guid device = Guid.Parse(Ok(c.Command(new XElement("devreg", new XElement("number", number), new XElement("name", "Жезл")))).Element("uuid").Value);
                 Assert.Equal("false", c.Command(new XElement("devreg", new XElement("number", number), new XElement("name", "Ещё"))).Element("status").Value);
                 Ok(c.Command(new XElement("init")));
+                // Given to a user, the wand's info names that user.
+                Ok(c.Command(new XElement("devassign", new XElement("device", device), new XElement("user", _f.Service._db.UserByLogin("admin").UUID),
+                    new XElement("password", ServiceFixture.Hash("admin")))));
+                Assert.Equal("Имя", Ok(c.Command(new XElement("devinfo"))).Element("devinfo").Element("user").Element("lastname").Value);
 
                 string name = "Маршрут " + number;
                 Ok(c.Command(new XElement("routeadd", new XElement("route", new XElement("name", name), read.Elements("pass")))));
@@ -87,8 +95,8 @@ namespace WalkMate.Tests
                 Ok(c.Command(new XElement("devnum", new XElement("number", number + 1))));
                 Assert.Equal(device, _f.Service._db.DeviceByNumber(number + 1).UUID);
                 Ok(c.Command(new XElement("processed")));
-                // Registered, initialised by init, route added (initialising it again), number changed.
-                Assert.Equal(new[] { "Зарегистрирован жезл", "Инициализирован жезл", "Загружен маршрут", "Инициализирован жезл", "Изменён номер жезла" },
+                // Registered, initialised by init, given to a user, route added (initialising it again), number changed.
+                Assert.Equal(new[] { "Зарегистрирован жезл", "Инициализирован жезл", "Жезл передан сотруднику", "Загружен маршрут", "Инициализирован жезл", "Изменён номер жезла" },
                     _f.Service._db.GetDeviceEvents(device, start, DateTime.UtcNow.AddMinutes(1)).Elements("event").Select(e => e.Element("type").Value));
 
                 // The processed wand goes away: its session is complete, logged as normal with the wand.

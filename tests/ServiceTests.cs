@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Linq;
 using WalkMateService;
@@ -30,6 +32,9 @@ namespace WalkMate.Tests
                 .First(e => e.Element("type").Value == "Нарушение режима работы");
             Assert.Equal("Неправильная лицензия", refusal.Element("state").Value);
             Assert.Equal("Не подключён ни один соединительный шнур.", refusal.Element("misc_info").Value);
+            // The certificate kept in the settings does not open without the service's own key.
+            byte[] pfx = Convert.FromBase64String((string)WMService.ReadServiceSetting("PFX"));
+            Assert.ThrowsAny<CryptographicException>(() => new X509Certificate2(pfx, ""));
         }
 
         [Fact]

@@ -34,7 +34,8 @@ namespace WalkMate
 			// new centre back into StartOf/EndOf before the next paint.
 			foreach (RouteLine line in _lines)
 			{
-				e.Graphics.DrawLine(new Pen(Color.RoyalBlue, 2.0F), line.Start, line.End);
+				using (Pen pen = new Pen(Color.RoyalBlue, 2.0F))
+					e.Graphics.DrawLine(pen, line.Start, line.End);
 			}
 		}
 
@@ -176,8 +177,8 @@ namespace WalkMate
 			if (treenode != null)
 			{
 				// Handlers are detached before Dispose so the old vertices hold no references back
-				// to this control.
-				foreach (Control v in this.Controls)
+				// to this control. Dispose takes a vertex out of Controls, so a copy is walked.
+				foreach (Control v in this.Controls.Cast<Control>().ToArray())
 				{
 					v.MouseDown -= new MouseEventHandler(PickVertex);
 					v.MouseMove -= new MouseEventHandler(DragVertex);
@@ -201,10 +202,10 @@ namespace WalkMate
 					// the previous sector's picture.
 					if (imagedata.Length > 0)
 					{
-						using (MemoryStream ms = new MemoryStream(imagedata))
-						{
-							this.Image = Image.FromStream(ms);
-						}
+						// GDI+ reads the image from its stream for as long as the image lives, so the
+						// stream is left open.
+						MemoryStream ms = new MemoryStream(imagedata);
+						this.Image = Image.FromStream(ms);
 					}
 					else
 					{
@@ -305,9 +306,9 @@ namespace WalkMate
 			
 			// have to convert from PNG to JPG
 			using (MemoryStream ms = new MemoryStream())
+			using (Bitmap b = new Bitmap(this.Image))
+			using (EncoderParameters encoder = new EncoderParameters(1))
 			{
-				Bitmap b = new Bitmap(this.Image);
-				EncoderParameters encoder = new EncoderParameters(1);
 				encoder.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
 				ImageCodecInfo codec = (from item in ImageCodecInfo.GetImageEncoders() where item.FormatID == ImageFormat.Jpeg.Guid select item).Single();
 				b.Save(ms, codec, encoder);
@@ -395,11 +396,19 @@ namespace WalkMate
 
 				RouteLine ep = cur.EndOf;
 
-				// Finds the predecessor: the vertex whose outgoing line ends at cur. Single throws
+				// Finds the predecessor: the vertex whose outgoing line ends at cur. There is none
 				// when cur has no EndOf, as the first vertex of an open route does.
-				RouteVertex vertex = (from item in _vertices where item.StartOf != null && item.StartOf.Equals(ep) select item).Single();
+				RouteVertex vertex = (from item in _vertices where item.StartOf != null && item.StartOf.Equals(ep) select item).SingleOrDefault();
 
-				if(cur.StartOf == null) { // is last node
+				if (vertex == null) { // is first node
+					// Its outgoing line goes, and the next vertex becomes the first.
+					if (cur.StartOf != null) {
+						_lines.Remove(cur.StartOf);
+						_vertices.Single(item => item.EndOf == cur.StartOf).EndOf = null;
+						cur.StartOf = null;
+					}
+				}
+				else if(cur.StartOf == null) { // is last node
 					_lines.Remove(ep);
 					cur.EndOf = null;
 					vertex.StartOf = null;

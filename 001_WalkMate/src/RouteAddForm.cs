@@ -137,6 +137,12 @@ namespace WalkMate
                 else
                 {
                   SetLabelText(String.Format("Ошибка добавления маршрута:\n{0}", xe.Element("exception").Value));
+                  // The name can be corrected and the add tried again.
+                  _uicontext.Send(arg =>
+                    {
+                      NameTextBox.Enabled = true;
+                      NextBtn.Enabled = true;
+                    }, null);
                   if (Program.Tutorial != null)
                   {
                     Program.Tutorial.ShowPage(10, this, true);
@@ -245,6 +251,8 @@ namespace WalkMate
       {
         Log("Ошибка отправки команды добавления маршрута", ex);
         SetLabelText(String.Format("Ошибка отправки команды добавления маршрута:\n{0}", ex.Message));
+        NameTextBox.Enabled = true;
+        NextBtn.Enabled = true;
         if (Program.Tutorial != null)
         {
           Program.Tutorial.ShowPage(10, this, true);

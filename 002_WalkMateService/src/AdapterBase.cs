@@ -152,9 +152,9 @@ namespace WalkMateService
             {
                 if (LBUSOperations.WriteI2C.Result(_sd, 0x8000, state.RawData, false) == null) throw new InvalidOperationException();
                 q = new DeviceClockState(LBUSOperations.ReadI2C.Result(_sd, 0x8000, 16));
-                // The clock is read back after writing; a difference of under 60 seconds counts as
-                // success.
-                return (state.ClockValue - q.ClockValue).TotalSeconds < 60;
+                // The clock is read back after writing; a difference of under 60 seconds either way
+                // counts as success.
+                return Math.Abs((state.ClockValue - q.ClockValue).TotalSeconds) < 60;
             }
         }
         public EventMarker ReadEventMarker()
@@ -183,9 +183,9 @@ namespace WalkMateService
                 // bytes. The cast to UInt16 wraps for 256 pages, since the page count is a single
                 // byte.
                 v = (UInt16)(LBUSOperations.ReadEEPROM.Result(_sd, 0x08, 1)[0] * MemoryPageSize * 8);  // Запрашивает количество страниц в памяти устройства (EEPROM мастера).
-                // Probing the last reported address checks that the size is real before it is used
-                // as the wrap point.
-                if (LBUSOperations.ReadI2C.Result(_sd, v, 1) == null) throw new InvalidOperationException();     // Если указан неверный размер памяти, память не будет считана полностью.
+                // Probing the last address within the reported size checks that the size is real
+                // before it is used as the wrap point.
+                if (LBUSOperations.ReadI2C.Result(_sd, (UInt16)(v - 1), 1) == null) throw new InvalidOperationException();     // Если указан неверный размер памяти, память не будет считана полностью.
                 return v;
             }
         }

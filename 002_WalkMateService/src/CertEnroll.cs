@@ -2,6 +2,7 @@ using CERTENROLLLib;
 using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace WalkMateService
@@ -128,11 +129,11 @@ namespace WalkMateService
             // Installing the response adds the self-signed certificate to the machine personal
             // store; untrusted must be allowed because no authority issued it.
             en.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedCertificate, cs, EncodingType.XCN_CRYPT_STRING_BASE64, "");
-            // The PFX is exported with an empty password and kept in the service settings so it
-            // can be reloaded later.
+            // The PFX is kept in the service settings so it can be reloaded later, protected with
+            // DPAPI for the service's account: the settings alone do not give the private key.
             String p12 = en.CreatePFX("", PFXExportOptions.PFXExportChainWithRoot, EncodingType.XCN_CRYPT_STRING_BASE64);
             // Таким образом, сертификат регистрируется локально и без участия удостоверяющего центра.
-            WMService.WriteServiceSetting("PFX", p12);
+            WMService.WriteServiceSetting("PFX", Convert.ToBase64String(ProtectedData.Protect(Convert.FromBase64String(p12), null, DataProtectionScope.CurrentUser)));
             X509Certificate2 c = new X509Certificate2(Convert.FromBase64String(p12), "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             // Устанавливает сертификат как корневой (локального компьютера, а не текущего пользователя, так как для зарегистрированной службы LocalService не будет списка корневых сертификатов при монопользовательской регистрации.
             X509Store ts = new X509Store(StoreName.Root, StoreLocation.LocalMachine);

@@ -230,7 +230,11 @@ namespace WalkMateService
             catch (Exception e)
             {
                 if (sc != null)
+                {
+                    lock (_eventcompletes)
+                        _eventcompletes.Remove(sc);
                     sc.Dispose();
+                }
 
                 Log(string.Format("Ошибка отправки события клиенту {0}", _user.LOGIN), e, false);
             }
@@ -265,10 +269,13 @@ namespace WalkMateService
                     case "ea":
                         try
                         {
-                            SystemEventCompletion t = _eventcompletes.Single(item =>
-                                item._ack == int.Parse(com.Value));
-                            t._ok = true;
-                            t._evt.Set();
+                            lock (_eventcompletes)
+                            {
+                                SystemEventCompletion t = _eventcompletes.Single(item =>
+                                    item._ack == int.Parse(com.Value));
+                                t._ok = true;
+                                t._evt.Set();
+                            }
                         }
                         catch (Exception e)
                         {
@@ -377,7 +384,7 @@ namespace WalkMateService
                                     new XElement("lastname", db.LAST_NAME),
                                     new XElement("is_admin", db.IS_ADMIN),
                                     new XElement("login", db.LOGIN),
-                                    new XElement("password", _user.IS_ADMIN ? db.PASSWORD : null)));
+                                    new XElement("password", null)));
                         }
                         catch (Exception e)
                         {
@@ -700,7 +707,8 @@ namespace WalkMateService
 
                                         DateTime init = inuse.InitDevice();
 
-                                        _service._db.PutDeviceInitTime((Guid)inuse.DeviceTag, init);
+                                        if (inuse.DeviceTag != null)
+                                            _service._db.PutDeviceInitTime((Guid)inuse.DeviceTag, init);
                                         _service._db.PutEvent(DateTime.UtcNow, (int)SystemEventType.DeviceInitialized,
                                             (int)SystemEventLevel.Informational, null, inuse.DeviceTag, _user.UUID,
                                             string.Empty);

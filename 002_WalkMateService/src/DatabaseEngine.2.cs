@@ -31,7 +31,8 @@ namespace WalkMateService
                 passes.Count() > 1)
                 route_record.LOOP = true;
 
-			// Unlike the other methods, this one does not lock _conn while using the context.
+			// Like the other methods, this one locks _conn while using the context.
+			lock (_conn)
 			using (WalkMateDataContext dc = new WalkMateDataContext(_conn))
 			{
 				// Go through the passes and insert checkpoint_records as needed

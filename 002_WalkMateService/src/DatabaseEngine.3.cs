@@ -130,7 +130,10 @@ namespace WalkMateService
                 var login = com.Element("login").Value;
                 item.LOGIN = string.IsNullOrWhiteSpace(login) ? null : login;
                 item.LOGIN_INDEX = string.IsNullOrEmpty(item.LOGIN) ? item.UUID.ToString() : item.LOGIN;
-                item.PASSWORD = com.Element("password").Value;
+                // Stored passwords are not sent to clients, so an edit that brings none keeps the
+                // stored one.
+                if (item.PASSWORD == null || com.Element("password").Value != string.Empty)
+                    item.PASSWORD = com.Element("password").Value;
                 ctx.SubmitChanges();
             }
         }

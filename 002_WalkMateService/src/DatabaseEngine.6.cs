@@ -243,16 +243,15 @@ namespace WalkMateService
                     r.FIRST_NAME = fn;
                     r.MIDDLE_NAME = mn;
                     r.LAST_NAME = ln;
-                    // LOGIN is cut to 50 characters by its setter, but LOGIN_INDEX below receives
-                    // the untrimmed argument. A login longer than 50 characters therefore reaches
-                    // an nvarchar(50) NOT NULL column at full length.
+                    // LOGIN is cut to 50 characters by its setter, and LOGIN_INDEX below takes the
+                    // cut value, so it fits its nvarchar(50) NOT NULL column.
                     r.LOGIN = login;
                     // LOGIN_INDEX carries the unique constraint and is NOT NULL, while LOGIN may
                     // be null or empty. Without a login, the record's own UUID text is stored
                     // instead, so several login-less users never collide on the index. This must
                     // run after the UUID is final: a UUID assigned later leaves the index holding
                     // the old one.
-                    r.LOGIN_INDEX = string.IsNullOrEmpty(login) ? r.UUID.ToString() : login;
+                    r.LOGIN_INDEX = string.IsNullOrEmpty(r.LOGIN) ? r.UUID.ToString() : r.LOGIN;
                     r.PASSWORD = password;
                     r.IS_ADMIN = isadmin;
                     return r;

@@ -226,7 +226,8 @@ namespace WalkMateService{
                // Any failure, such as a missing device, a missing user or duplicates, is reported
                // as null rather than thrown.
                try {
-                  res = db.USERS.Single(item => item.UUID == db.DEVICES.Single(dev => (dev.UUID == device)).USER_UUID);
+                  Guid? user = db.DEVICES.Single(dev => (dev.UUID == device)).USER_UUID;
+                  res = db.USERS.Single(item => item.UUID == user);
                } catch {
                   res = null;
                }

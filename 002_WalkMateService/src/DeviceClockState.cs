@@ -168,8 +168,8 @@ namespace WalkMateService
 					int s = BitwiseByteOperations.BCDToInt (_state[2]); // second
 					int m = BitwiseByteOperations.BCDToInt (_state[3]); // minute
 					int h = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[4], 0x3f)); // hour
-					// Both top bits set means 12-hour mode with PM, so 12 is added.
-					if (BitwiseByteOperations.GetMaskedValue (_state[4], 0xc0) == 3)
+					// Both top bits set means 12-hour mode with PM, so 12 is added (12 PM is noon).
+					if (BitwiseByteOperations.GetMaskedValue (_state[4], 0xc0) == 3 && h < 12)
 						h += 12; // check PM bit
 					int d = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[5], 0x3f)); // day
 					// The two-bit year offset counts years since the last leap year, 0 to 3.
@@ -177,15 +177,14 @@ namespace WalkMateService
 					int n = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[6], 0x1f)); // month
 					int y = DateTime.UtcNow.Year;
 					// With the mask flag clear, the year is rebuilt by walking back from the
-					// current UTC year to the nearest leap year, at most as far as the offset,
-					// then adding the offset.
+					// current UTC year to the latest leap year that, with the offset added, is not
+					// past the current year, then adding the offset.
 					if (!BitwiseByteOperations.GetBit (_state[0], 3)) // if mask flag is set, year is not
 					{ // calculate the correct year
 						int i = y;
-						// Example: in 2023 with offset 1 the loop stops at 2022 because the offset
-						// is no longer greater, giving 2023; with offset 3 it reaches leap year
-						// 2020, giving 2023.
-						while (!DateTime.IsLeapYear (i) && o > y - i)
+						// Example: in 2023 with offset 1 the loop stops at leap year 2020, giving
+						// 2021; with offset 3 it also stops at 2020, giving 2023.
+						while (!DateTime.IsLeapYear (i) || o > y - i)
 							i--;
 						y = i + o;
 					}
@@ -213,8 +212,8 @@ namespace WalkMateService
 					// Bit 7 of the hour byte holds the 12/24 setting and is read before being
 					// rewritten.
 					int mask = BitwiseByteOperations.GetBit (_state[4], 7) ? 1 : 0; // 12/24 flag
-					int pmbit = h > 12 ? 1 : 0; // check PM
-					if (mask > 0 && pmbit > 0) // if 12 hour format is in use and hh is greater than 12
+					int pmbit = h >= 12 ? 1 : 0; // check PM, noon included
+					if (mask > 0 && h > 12) // if 12 hour format is in use and hh is greater than 12
 						h -= 12; // convert to 12 hour format
 					BitwiseByteOperations.SetMaskedValue (ref _state[4], 0x3f, BitwiseByteOperations.IntToBCD (h));
 					// The top two hour bits become the 12/24 flag and the PM bit, in that order.

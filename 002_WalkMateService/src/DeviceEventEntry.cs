@@ -18,18 +18,17 @@ namespace WalkMateService
 				// Only minute, hour, day and month are stored; seconds are always zero.
 				int ss = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[4], 0x7f)); // minute
 				int h = BitwiseByteOperations.BCDToInt ((byte) (_data[5] & 0x3f)); // hour
-				if (BitwiseByteOperations.GetMaskedValue (_data[5], 0xc0) == 3)
+				if (BitwiseByteOperations.GetMaskedValue (_data[5], 0xc0) == 3 && h < 12)
 					h += 12; // check PM bit
 				int d = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[6], 0x3f)); // day
 				int o = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[6], 0xc0)); // offset
 				int m = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[7], 0x1f)); // month
 				int y = DateTime.UtcNow.Year;
-				// This rebuilds the year when the flag is set, the opposite of the clock state
-				// test.
-				if (_maskflag) // if mask flag is set, year is not
+				// As in the clock state, the year is rebuilt when the flag is clear.
+				if (!_maskflag) // if mask flag is set, year is not
 				{ // calculate the correct year
 					int i = y;
-					while (!DateTime.IsLeapYear (i) && o > y - i)
+					while (!DateTime.IsLeapYear (i) || o > y - i)
 						i--;
 					y = i + o;
 				}

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml.Linq;
@@ -28,13 +29,15 @@ namespace WalkMateService
         internal SessionEngine(LogDelegate l, ushort port, WMService s) : base(l)
         {
             _service = s;
-            // Сертификат из хранилища, иначе сохранённый в настройках службы, иначе новый.
+            // Сертификат из хранилища, иначе сохранённый в настройках службы (защищённый DPAPI для
+            // учётной записи службы; не снимаемая защита ведёт к новому), иначе новый.
             _cert = CertEnroll.SSLRootCert(CertificateName, StoreName.Root, StoreLocation.LocalMachine);
             if (_cert == null)
             {
                 String pfx = WMService.ReadServiceSetting("PFX") as String;
                 if (pfx != null)
-                    _cert = new X509Certificate2(Convert.FromBase64String(pfx), "", X509KeyStorageFlags.Exportable);
+                    try { _cert = new X509Certificate2(ProtectedData.Unprotect(Convert.FromBase64String(pfx), null, DataProtectionScope.CurrentUser), "", X509KeyStorageFlags.Exportable); }
+                    catch (CryptographicException) { }
             }
             if (_cert == null)
                 _cert = CertEnroll.EnrollSSLRootCert(CertificateName, "Служба WalkMate",

@@ -384,7 +384,7 @@ namespace WalkMateService
                }
             }
             this._db.PutEvents(listr);
-            _db.PutEvent(DateTime.UtcNow, 3, 1, null, guid, user_uuid, events.Count().ToString());
+            _db.PutEvent(DateTime.UtcNow, 3, 1, null, guid, user_uuid, (events == null ? 0 : events.Count()).ToString());
 
             DateTime init = adapter.InitDevice();
 
