@@ -9,7 +9,7 @@ namespace SolutionCommons
 
     public interface ILoggedClass
     {
-        void Log(String m, Exception e = null, Boolean s = false);
+        void Log(String message, Exception e = null, Boolean showmethod = false);
     }
 
     /// <summary>
@@ -18,19 +18,19 @@ namespace SolutionCommons
     /// </summary>
     public class LoggedClass : ILoggedClass
     {
-        private LogDelegate _l;
+        private LogDelegate _log;
 
         public LoggedClass(LogDelegate l)
         {
-            _l = l;
+            _log = l;
         }
 
-        public void Log(String m, Exception e = null, Boolean s = false)
+        public void Log(String message, Exception e = null, Boolean showmethod = false)
         {
             try
             {
-                if (_l != null)
-                    _l(m, e, s);
+                if (_log != null)
+                    _log(message, e, showmethod);
             }
             catch
             {

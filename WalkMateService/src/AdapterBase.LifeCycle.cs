@@ -38,7 +38,7 @@ namespace WalkMateService
             CancellationToken t = (CancellationToken)token;
             while (!t.IsCancellationRequested)
             {
-                Boolean c = false;
+                Boolean connected = false;
                 try
                 {
                     if (!PortOpen)
@@ -46,7 +46,7 @@ namespace WalkMateService
                         OpenPort();
                         _logopenfail = true;
                     }
-                    c = Ping();
+                    connected = Ping();
                 }
                 catch (Exception e)
                 {
@@ -55,19 +55,19 @@ namespace WalkMateService
                     _logopenfail = false;
                     ClosePort();
                 }
-                SetConnected(c);
+                SetConnected(connected);
                 t.WaitHandle.WaitOne(500);
             }
         }
 
-        private void SetConnected(Boolean c)
+        private void SetConnected(Boolean connected)
         {
             lock (_connectedlock)
             {
-                if (_deviceconnected == c) return;
-                _deviceconnected = c;
+                if (_deviceconnected == connected) return;
+                _deviceconnected = connected;
             }
-            RaiseEvent((IDeviceAdapter)this, new AdapterEventArgs(c ? AdapterEventType.Connect : AdapterEventType.Disconnected, null));
+            RaiseEvent((IDeviceAdapter)this, new AdapterEventArgs(connected ? AdapterEventType.Connect : AdapterEventType.Disconnected, null));
         }
     }
 }

@@ -65,7 +65,7 @@ namespace WalkMateService
                     _deviceprocessed = false;
                 }
             }
-            catch(Exception k) { Log("Ошибка при вызове обработчика события.", k, false); }
+            catch(Exception ex) { Log("Ошибка при вызове обработчика события.", ex, false); }
         }
         protected internal Object _exchangelock = new Object();
         protected internal Boolean _logopenfail = true;
@@ -107,10 +107,9 @@ namespace WalkMateService
         public DateTime ReadInitDateTime()
         {
             // Считывает из памяти устройства дату и время его инициализации.
-            Byte[] rn;
             lock (_exchangelock)
             {
-                rn = LBUSOperations.ReadEEPROM.Result(_sd, 0x00, 5);
+                Byte[] rn = LBUSOperations.ReadEEPROM.Result(_sd, 0x00, 5);
                 // Years are stored as an offset from 2000 in one byte, seconds are not stored, and
                 // the value is read as UTC.
                 return new DateTime(2000 + rn[0], rn[1], rn[2], rn[3], rn[4], 0, DateTimeKind.Utc);
@@ -119,10 +118,9 @@ namespace WalkMateService
         public bool WriteInitDateTime(DateTime dt)
         {
             // Записывает в память устройства дату и время его инициализации.
-            Byte[] sn;
             lock (_exchangelock)
             {
-                sn = new Byte[5];
+                Byte[] sn = new Byte[5];
                 // Only years 2000..2255 fit in the byte; seconds are dropped to match what is read
                 // back.
                 sn[0] = (Byte)(dt.Year - 2000);
@@ -136,10 +134,9 @@ namespace WalkMateService
         public DeviceClockState ReadClockState()
         {
             // Считывает с устройства его состояние (по сути - внутренний календарь с блоком состояния).
-            Byte[] b;
             lock (_exchangelock)
             {
-                b = LBUSOperations.ReadI2C.Result(_sd, 0x8000, 16);
+                Byte[] b = LBUSOperations.ReadI2C.Result(_sd, ClockAddress, 16);
                 // The last byte of the 16-byte block is dropped before parsing.
                 return new DeviceClockState(b.Take(b.Length - 1).ToArray());
             }
@@ -147,23 +144,21 @@ namespace WalkMateService
         public Boolean WriteClockState(DeviceClockState state)
         {
             // Записывает в устройство его состояние (по сути - внутренний календарь).
-            DeviceClockState q;
             lock (_exchangelock)
             {
-                if (LBUSOperations.WriteI2C.Result(_sd, 0x8000, state.RawData, false) == null) throw new InvalidOperationException();
-                q = new DeviceClockState(LBUSOperations.ReadI2C.Result(_sd, 0x8000, 16));
+                if (LBUSOperations.WriteI2C.Result(_sd, ClockAddress, state.RawData, false) == null) throw new InvalidOperationException();
+                DeviceClockState written = new DeviceClockState(LBUSOperations.ReadI2C.Result(_sd, ClockAddress, 16));
                 // The clock is read back after writing; a difference of under 60 seconds either way
                 // counts as success.
-                return Math.Abs((state.ClockValue - q.ClockValue).TotalSeconds) < 60;
+                return Math.Abs((state.ClockValue - written.ClockValue).TotalSeconds) < 60;
             }
         }
         public EventMarker ReadEventMarker()
         {
             // Считывает с устройства маркер событий.
-            Byte[] m;
             lock (_exchangelock)
             {
-                m = LBUSOperations.ReadEEPROM.Result(_sd, 0x06, 2);
+                Byte[] m = LBUSOperations.ReadEEPROM.Result(_sd, 0x06, 2);
                 if (m == null) throw new InvalidOperationException();
                 return new EventMarker(m);
             }
@@ -176,13 +171,12 @@ namespace WalkMateService
         public UInt16 ReadI2CMemorySize()
         {
             // Считывает с устройства размер его внутренней памяти.
-            UInt16 v;
             lock (_exchangelock)
             {
                 // Page count times 32 bytes times 8; example: 8 pages give 8 * 32 * 8 = 2048
                 // bytes. The cast to UInt16 wraps for 256 pages, since the page count is a single
                 // byte.
-                v = (UInt16)(LBUSOperations.ReadEEPROM.Result(_sd, 0x08, 1)[0] * MemoryPageSize * 8);  // Запрашивает количество страниц в памяти устройства (EEPROM мастера).
+                UInt16 v = (UInt16)(LBUSOperations.ReadEEPROM.Result(_sd, 0x08, 1)[0] * MemoryPageSize * 8);  // Запрашивает количество страниц в памяти устройства (EEPROM мастера).
                 // Probing the last address within the reported size checks that the size is real
                 // before it is used as the wrap point.
                 if (LBUSOperations.ReadI2C.Result(_sd, (UInt16)(v - 1), 1) == null) throw new InvalidOperationException();     // Если указан неверный размер памяти, память не будет считана полностью.
@@ -192,37 +186,37 @@ namespace WalkMateService
         public DeviceEventEntry[] ReadEvents()
         {
             // Считывает с устройства записи о событиях.
-            DeviceClockState s = ReadClockState();    // Считывает состояние устройства.
-            EventMarker m = ReadEventMarker();      // Считывает маркер событий устройства.
-            Int32 z = ReadI2CMemorySize();
+            DeviceClockState state = ReadClockState();    // Считывает состояние устройства.
+            EventMarker marker = ReadEventMarker();      // Считывает маркер событий устройства.
+            Int32 size = ReadI2CMemorySize();
             // Every entry is 8 bytes, so both the marker and the size must be multiples of 8 or
             // the chunk loop and the 8-byte split would misalign.
-            if (m.Address % 8 != 0 || z % 8 != 0) throw new InvalidOperationException();   // Если считалась неверная информация.
+            if (marker.Address % DeviceEventSize != 0 || size % DeviceEventSize != 0) throw new InvalidOperationException();   // Если считалась неверная информация.
             // The marker address is the next write position in the ring of events; without
             // overflow only bytes 0..address-1 hold data, with overflow the whole memory is read
             // starting at the marker so the oldest entry comes first.
-            UInt16 t = m.Address;                                   // Сколько буду считывать - если не было переполнения, до маркера, а иначе всё.
-            Int32 l = m.Overflow ? z : t;
-            Byte[] p = new Byte[l]; // Буффер под записи о событиях.
-            UInt16 n = m.Overflow ? t : (UInt16)0;    // С какой ячейки буду читать - если не было переполнения, с начала памяти, а иначе с ячейки, следующей за маркером.
-            Int32 o = 0;
-            Int32 r;
-            while (o < l)
+            UInt16 end = marker.Address;                                   // Сколько буду считывать - если не было переполнения, до маркера, а иначе всё.
+            Int32 length = marker.Overflow ? size : end;
+            Byte[] buffer = new Byte[length]; // Буффер под записи о событиях.
+            UInt16 address = marker.Overflow ? end : (UInt16)0;    // С какой ячейки буду читать - если не было переполнения, с начала памяти, а иначе с ячейки, следующей за маркером.
+            Int32 offset = 0;
+            Int32 count;
+            while (offset < length)
             {
                 // Считывает из памяти устройства записи о событиях по частям.
-                r = n < t ? t - n : z - n;
-                if (r > MaxReadBytes) r = MaxReadBytes;
-                // The reply may be longer than requested, so only r bytes are copied; a null reply
-                // throws here and aborts the whole read.
-                lock (_exchangelock) LBUSOperations.ReadI2C.Result(_sd, n, (Byte)r).Take(r).ToArray().CopyTo(p, o);
-                n += (UInt16)r;
-                if (n >= z) n = 0; // Дошёл до конца памяти - продолжает чтение с её начала.
-                o += r;
+                count = address < end ? end - address : size - address;
+                if (count > MaxReadBytes) count = MaxReadBytes;
+                // The reply may be longer than requested, so only count bytes are copied; a null
+                // reply throws here and aborts the whole read.
+                lock (_exchangelock) LBUSOperations.ReadI2C.Result(_sd, address, (Byte)count).Take(count).ToArray().CopyTo(buffer, offset);
+                address += (UInt16)count;
+                if (address >= size) address = 0; // Дошёл до конца памяти - продолжает чтение с её начала.
+                offset += count;
             }
-            List<DeviceEventEntry> a = new List<DeviceEventEntry>();
-            for (Int32 i = 0; i < l; i += 8)
-                a.Add(new DeviceEventEntry(p.Skip(i).Take(8).ToArray(), s.MaskFlag));    // Преобразует считанные данные в записи о событиях.
-            return a.ToArray();
+            List<DeviceEventEntry> events = new List<DeviceEventEntry>();
+            for (Int32 i = 0; i < length; i += DeviceEventSize)
+                events.Add(new DeviceEventEntry(buffer.Skip(i).Take(DeviceEventSize).ToArray(), state.MaskFlag));    // Преобразует считанные данные в записи о событиях.
+            return events.ToArray();
         }
         public DeviceBatteryState ReadBatteryState(UInt16 address, Boolean mask)
         {
@@ -231,24 +225,24 @@ namespace WalkMateService
             try
             {
                 // Считывает последнюю запись о состоянии аккумулятора, попавшую в память устройства.
-                DeviceEventEntry a;
-                lock (_exchangelock) a = new DeviceEventEntry(LBUSOperations.ReadI2C.Result(_sd, address, 8), mask);
-                return a.BatteryLow ? DeviceBatteryState.Low : DeviceBatteryState.OK;
+                DeviceEventEntry entry;
+                lock (_exchangelock) entry = new DeviceEventEntry(LBUSOperations.ReadI2C.Result(_sd, address, DeviceEventSize), mask);
+                return entry.BatteryLow ? DeviceBatteryState.Low : DeviceBatteryState.OK;
             }
             catch(Exception) { return DeviceBatteryState.Unknown; }
         }
         public DateTime InitDevice()
         {
             // Вызывает инициализацию устройства.
-            DeviceClockState o = ReadClockState();
+            DeviceClockState state = ReadClockState();
             DateTime dt = DateTime.UtcNow;
-            o.ClockValue = dt;
+            state.ClockValue = dt;
             // Seconds are cut off because the device stores the setup time only to the minute;
             // this is the value returned and stored.
             DateTime ct = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, 0, dt.Kind);
             // Short-circuit order: the marker is cleared only after the clock is set, and the
             // setup date only after both succeed.
-            if (WriteClockState(o) && WriteEventMarker(new EventMarker(null)) && WriteInitDateTime(ct)) return ct;
+            if (WriteClockState(state) && WriteEventMarker(new EventMarker(null)) && WriteInitDateTime(ct)) return ct;
             throw new InvalidOperationException("Ошибка инициализации устройства.");
         }
     }

@@ -8,16 +8,16 @@ namespace WalkMateService
 	/// </summary>
 	class AdapterEventArgs
 	{
-		AdapterEventType t;
-		Byte[] d;
+		AdapterEventType _eventtype;
+		Byte[] _data;
 
-		internal AdapterEventType EventType { get { return t; } }
-		internal Byte[] Data { get { return d; } }
+		internal AdapterEventType EventType { get { return _eventtype; } }
+		internal Byte[] Data { get { return _data; } }
 
 		internal AdapterEventArgs (AdapterEventType type, Byte[] data)
 		{
-			t = type;
-			d = data;
+			_eventtype = type;
+			_data = data;
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace WalkMateService
                 foreach (X509Certificate2 a in st.Certificates)
                 {
                     // Ищет корневой сертификат с указанным каноническим именем.
-                    Boolean f = false;
+                    Boolean found = false;
                     // Имя сертификата.
                     if (!a.HasPrivateKey || a.GetNameInfo(X509NameType.SimpleName, false) != CanonicalName) continue;
                     // Назначение сертификата (применяется для TLS сервера и TLS клиента).
@@ -31,21 +31,21 @@ namespace WalkMateService
                         // Only the first enhanced key usage extension is checked; the certificate
                         // matches only if it lists both TLS server and TLS client usage.
                         if (!(e is X509EnhancedKeyUsageExtension)) continue;
-                        Boolean s = false;
-                        Boolean c = false;
+                        Boolean server = false;
+                        Boolean client = false;
                         foreach (System.Security.Cryptography.Oid k in ((X509EnhancedKeyUsageExtension)e).EnhancedKeyUsages)
                         {
-                            if (k.Value == "1.3.6.1.5.5.7.3.1") s = true;
-                            if (k.Value == "1.3.6.1.5.5.7.3.2") c = true;
-                            if (s & c)
+                            if (k.Value == "1.3.6.1.5.5.7.3.1") server = true;
+                            if (k.Value == "1.3.6.1.5.5.7.3.2") client = true;
+                            if (server & client)
                             {
-                                f = true;
+                                found = true;
                                 break;
                             }
                         }
                         break;
                     }
-                    if (f) return a;
+                    if (found) return a;
                 }
             }
             finally { st.Close(); }
@@ -95,13 +95,13 @@ namespace WalkMateService
                 anu.InitializeFromString(AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME, u);
                 an.Add(anu);
             }
-            foreach (System.Net.IPAddress i in IPs)
+            foreach (System.Net.IPAddress ip in IPs)
             {
                 // Альтернативное имя IP.
                 CAlternativeName ani = new CAlternativeName();
                 // Raw address bytes are passed base64-encoded, as the encoding argument declares;
                 // this works for IPv4 and IPv6 alike.
-                ani.InitializeFromRawData(AlternativeNameType.XCN_CERT_ALT_NAME_IP_ADDRESS, EncodingType.XCN_CRYPT_STRING_BASE64, Convert.ToBase64String(i.GetAddressBytes()));
+                ani.InitializeFromRawData(AlternativeNameType.XCN_CERT_ALT_NAME_IP_ADDRESS, EncodingType.XCN_CRYPT_STRING_BASE64, Convert.ToBase64String(ip.GetAddressBytes()));
                 an.Add(ani);
             }
             CX509ExtensionAlternativeNames ane = new CX509ExtensionAlternativeNames();      // Расширение альтернативных имён.
@@ -143,11 +143,11 @@ namespace WalkMateService
                 X509Certificate2Collection tc = new X509Certificate2Collection();   // Дополнительный список для удаления старых копий.
                 // Any earlier certificate with the same name is removed from the trusted roots
                 // first, so only one copy stays trusted.
-                foreach (X509Certificate2 i in ts.Certificates)
+                foreach (X509Certificate2 old in ts.Certificates)
                 {
                     // Находит предыдущие версии этого же сертификата.
-                    if (i.GetNameInfo(X509NameType.SimpleName, false) != CanonicalName) continue;
-                    tc.Add(i);
+                    if (old.GetNameInfo(X509NameType.SimpleName, false) != CanonicalName) continue;
+                    tc.Add(old);
                 }
                 ts.RemoveRange(tc);
                 ts.Add(c);

@@ -271,10 +271,10 @@ namespace WalkMateService
                         {
                             lock (_eventcompletes)
                             {
-                                SystemEventCompletion t = _eventcompletes.Single(item =>
+                                SystemEventCompletion completion = _eventcompletes.Single(item =>
                                     item._ack == int.Parse(com.Value));
-                                t._ok = true;
-                                t._evt.Set();
+                                completion._ok = true;
+                                completion._evt.Set();
                             }
                         }
                         catch (Exception e)
@@ -306,26 +306,26 @@ namespace WalkMateService
                         try
                         {
                             int numb = inuse.ReadDeviceNumber();
-                            int size = (int)inuse.ReadI2CMemorySize() / 8;
+                            int size = inuse.ReadI2CMemorySize() / AdapterBase.DeviceEventSize;
 
                             EventMarker em = inuse.ReadEventMarker();
                             DeviceClockState dc = inuse.ReadClockState();
                             DateTime init = inuse.ReadInitDateTime();
                             DeviceBatteryState bt = DeviceBatteryState.Unknown;
-                            int events = em.Address / 8;
+                            int events = em.Address / AdapterBase.DeviceEventSize;
                             if (em.Overflow)
                                 bt = inuse.ReadBatteryState(
-                                    (em.Address == 0) ? ((ushort)((size - 1) * 8)) : ((ushort)(em.Address - 8)),
+                                    (em.Address == 0) ? ((ushort)((size - 1) * AdapterBase.DeviceEventSize)) : ((ushort)(em.Address - AdapterBase.DeviceEventSize)),
                                     dc.MaskFlag);
                             else if (em.Address != 0)
                                 bt = inuse.ReadBatteryState(
-                                    (ushort)(em.Address - 8), dc.MaskFlag);
+                                    (ushort)(em.Address - AdapterBase.DeviceEventSize), dc.MaskFlag);
 
                             DatabaseEngine.WalkMateDataContext.USERS_record user = null;
                             if (inuse.DeviceTag != null)
                                 user = _service._db.UserForDevice((Guid)inuse.DeviceTag);
 
-                            send = new XElement(new XElement("ca", 
+                            send = new XElement("ca", 
                                 new XElement("status", true),
                                 new XElement("devinfo",
                                     new XElement("number", numb),
@@ -342,7 +342,7 @@ namespace WalkMateService
                                             new XElement("uuid", user.UUID),
                                             new XElement("firstname", user.FIRST_NAME),
                                             new XElement("middlename", user.MIDDLE_NAME),
-                                            new XElement("lastname", user.LAST_NAME))))));
+                                            new XElement("lastname", user.LAST_NAME)))));
                         }
                         catch (Exception e)
                         {
@@ -356,13 +356,13 @@ namespace WalkMateService
                         try
                         {
                             send = new XElement("ca", new XElement("status", true));
-                            foreach (DatabaseEngine.WalkMateDataContext.DEVICES_record db in _service._db.GetDevices())
+                            foreach (DatabaseEngine.WalkMateDataContext.DEVICES_record device in _service._db.GetDevices())
                                 send.Add(new XElement("device",
-                                    new XElement("uuid", db.UUID),
-                                    new XElement("user_uuid", db.USER_UUID),
-                                    new XElement("number", db.NUMBER),
-                                    new XElement("name", db.NAME),
-                                    new XElement("last_init", db.LAST_INIT)));
+                                    new XElement("uuid", device.UUID),
+                                    new XElement("user_uuid", device.USER_UUID),
+                                    new XElement("number", device.NUMBER),
+                                    new XElement("name", device.NAME),
+                                    new XElement("last_init", device.LAST_INIT)));
                         }
                         catch (Exception e)
                         {
@@ -376,14 +376,14 @@ namespace WalkMateService
                         try
                         {
                             send = new XElement("ca", new XElement("status", true));
-                            foreach (DatabaseEngine.WalkMateDataContext.USERS_record db in _service._db.GetUsers())
+                            foreach (DatabaseEngine.WalkMateDataContext.USERS_record user in _service._db.GetUsers())
                                 send.Add(new XElement("user",
-                                    new XElement("uuid", db.UUID),
-                                    new XElement("firstname", db.FIRST_NAME),
-                                    new XElement("middlename", db.MIDDLE_NAME),
-                                    new XElement("lastname", db.LAST_NAME),
-                                    new XElement("is_admin", db.IS_ADMIN),
-                                    new XElement("login", db.LOGIN),
+                                    new XElement("uuid", user.UUID),
+                                    new XElement("firstname", user.FIRST_NAME),
+                                    new XElement("middlename", user.MIDDLE_NAME),
+                                    new XElement("lastname", user.LAST_NAME),
+                                    new XElement("is_admin", user.IS_ADMIN),
+                                    new XElement("login", user.LOGIN),
                                     new XElement("password", null)));
                         }
                         catch (Exception e)
@@ -549,13 +549,13 @@ namespace WalkMateService
                                 case "processed":
                                     try
                                     {
-                                        IDeviceAdapter rel = _service._adapters.Single(
+                                        IDeviceAdapter selected = _service._adapters.Single(
                                             item => item.Name == _useport);
 
-                                        rel.DeviceProcessed = true;
+                                        selected.DeviceProcessed = true;
                                         send = new XElement("ca", new XElement("status", true));
                                         _service._se.PropagateEvent(
-                                            new SystemEventArgs(SystemEventType.DeviceProcessed, rel));
+                                            new SystemEventArgs(SystemEventType.DeviceProcessed, selected));
                                     }
                                     catch (Exception e)
                                     {
@@ -580,14 +580,14 @@ namespace WalkMateService
                                 case "devreg":
                                     try
                                     {
-                                        IDeviceAdapter psel = _service._adapters.Single(
+                                        IDeviceAdapter selected = _service._adapters.Single(
                                             item => item.Name == _useport);
 
                                         Guid reg = _service._db.AddDevice(
                                             int.Parse(com.Element("number").Value), com.Element("name").Value);
 
                                         inuse.DeviceProcessed = true;
-                                        psel.DeviceTag = reg;
+                                        selected.DeviceTag = reg;
 
                                         send = new XElement("ca", new XElement("status", true));
                                         send.Add(new XElement("uuid", reg));
@@ -595,9 +595,9 @@ namespace WalkMateService
                                         _service._db.PutEvent(DateTime.UtcNow,
                                             (int)SystemEventType.DeviceRegistered,
                                             (int)SystemEventLevel.Informational,
-                                            null, reg, _user.UUID, psel.Name);
+                                            null, reg, _user.UUID, selected.Name);
                                         _service._se.PropagateEvent(
-                                            new SystemEventArgs(SystemEventType.DeviceInitialized, psel));
+                                            new SystemEventArgs(SystemEventType.DeviceInitialized, selected));
                                     }
                                     catch (Exception e)
                                     {
@@ -832,34 +832,34 @@ namespace WalkMateService
         #region PerformInit
         private XElement PerformInit(XElement send)
         {
-            IDeviceAdapter aux = _service._adapters.Single(item => 
+            IDeviceAdapter adapter = _service._adapters.Single(item => 
                 item.Name == _useport);
             
-            DateTime id = aux.InitDevice();
+            DateTime init = adapter.InitDevice();
 
-            if (aux.DeviceTag != null)
+            if (adapter.DeviceTag != null)
             {
-                _service._db.PutDeviceInitTime((Guid)aux.DeviceTag, id);
+                _service._db.PutDeviceInitTime((Guid)adapter.DeviceTag, init);
                 _service._db.PutEvent(DateTime.UtcNow, 
                     (int)SystemEventType.DeviceInitialized,
                     (int)SystemEventLevel.Informational,
-                    null, aux.DeviceTag, UserUUID, aux.Name);
+                    null, adapter.DeviceTag, UserUUID, adapter.Name);
             }
             else
             {
-                int nbuf = aux.ReadDeviceNumber();
+                int number = adapter.ReadDeviceNumber();
                 _service._db.PutEvent(DateTime.UtcNow, 
                     (int)SystemEventType.DeviceInitialized,
                     (int)SystemEventLevel.Notice,
                     null, null, UserUUID,
                     string.Format("{0}, номер жезла - {1}",
-                    aux.Name, nbuf));
+                    adapter.Name, number));
             }
 
-            aux.DeviceProcessed = true;
+            adapter.DeviceProcessed = true;
 
             send = new XElement("ca",
-                new XElement("status", true), new XElement("init", id));
+                new XElement("status", true), new XElement("init", init));
 
             return send;
         } 

@@ -217,23 +217,22 @@ namespace WalkMateService
                 {
                     // Do a lookup on the sector first to see if its already there.
                     Guid id = Guid.Parse(com.Element("uuid").Value);
-                    WalkMateDataContext.SECTORS_record sector_id =
+                    WalkMateDataContext.SECTORS_record sector_record =
                         dc.SECTORS.SingleOrDefault(item => item.UUID == id);
 
                     // An unknown UUID inserts a new sector; a known one is overwritten in place,
                     // so uploads act as upserts.
-                    if (sector_id == null)
+                    if (sector_record == null)
                     {
-                        sector_id = new WalkMateDataContext.SECTORS_record();
-                        sector_id.UUID = id;
-                        dc.SECTORS.InsertOnSubmit(sector_id);
+                        sector_record = new WalkMateDataContext.SECTORS_record();
+                        sector_record.UUID = id;
+                        dc.SECTORS.InsertOnSubmit(sector_record);
                     }
-                    sector_id.NAME = com.Element("name").Value;
+                    sector_record.NAME = com.Element("name").Value;
                     // The image element must be present and valid Base64, otherwise this throws
                     // after the sector may already be queued for insert.
-                    byte[] image = Convert.FromBase64String(com.Element("image").Value);
-                    sector_id.IMAGE = image;
-                    sector_id.IMAGE_SCALE_FACTOR = Double.Parse(com.Element("image_scale_factor").Value);
+                    sector_record.IMAGE = Convert.FromBase64String(com.Element("image").Value);
+                    sector_record.IMAGE_SCALE_FACTOR = Double.Parse(com.Element("image_scale_factor").Value);
 
                     // We don't know which routes the sector is attached to, so just delete the old record
                     // that point to this sector

@@ -61,20 +61,20 @@ namespace WalkMateService
                 ctx.ROUTES_TO_SECTORS.DeleteAllOnSubmit(ctx.ROUTES_TO_SECTORS.Where(item => item.ROUTE_UUID == route_uuid));
                 ctx.SubmitChanges();
 
-                foreach (var checkpoint in com.Elements("ctr"))
+                foreach (var ctr in com.Elements("ctr"))
                 {
-                    var toNextText = checkpoint.Element("to_next").Value;
+                    var toNextText = ctr.Element("to_next").Value;
                     var toNext = default(long?);
                     if (!string.IsNullOrWhiteSpace(toNextText))
                         toNext = long.Parse(toNextText);
-                    var deviationText = checkpoint.Element("deviation").Value;
+                    var deviationText = ctr.Element("deviation").Value;
                     var deviation = default(long?);
                     if (!string.IsNullOrWhiteSpace(deviationText))
                         deviation = long.Parse(deviationText);
                     var item = WalkMateDataContext.CHECKPOINTS_TO_ROUTES_record.NewRecord(
-                        Guid.Parse(checkpoint.Element("checkpoint_uuid").Value),
-                        Guid.Parse(checkpoint.Element("route_uuid").Value),
-                        int.Parse(checkpoint.Element("sequence_number").Value),
+                        Guid.Parse(ctr.Element("checkpoint_uuid").Value),
+                        Guid.Parse(ctr.Element("route_uuid").Value),
+                        int.Parse(ctr.Element("sequence_number").Value),
                         toNext,
                         deviation);
                     ctx.CHECKPOINTS_TO_ROUTES.InsertOnSubmit(item);

@@ -16,10 +16,8 @@ namespace WalkMateService
 		{
 			get
 			{
-				FunctionMode m;
 				lock (_statelock)
-					m = (FunctionMode) BitwiseByteOperations.GetMaskedValue (_state[0], 48);
-				return m;
+					return (FunctionMode) BitwiseByteOperations.GetMaskedValue (_state[0], 48);
 			}
 
 			set
@@ -91,10 +89,8 @@ namespace WalkMateService
 		{
 			get
 			{
-				bool b;
 				lock (_statelock)
-					b = BitwiseByteOperations.GetBit (_state[0], 2);
-				return b;
+					return BitwiseByteOperations.GetBit (_state[0], 2);
 			}
 
 			set
@@ -108,10 +104,8 @@ namespace WalkMateService
 		{
 			get
 			{
-				bool b;
 				lock (_statelock)
-					b = BitwiseByteOperations.GetBit (_state[0], 3);
-				return b;
+					return BitwiseByteOperations.GetBit (_state[0], 3);
 			}
 
 			set
@@ -125,10 +119,8 @@ namespace WalkMateService
 		{
 			get
 			{
-				bool b;
 				lock (_statelock)
-					b = BitwiseByteOperations.GetBit (_state[0], 6);
-				return b;
+					return BitwiseByteOperations.GetBit (_state[0], 6);
 			}
 
 			set
@@ -142,10 +134,8 @@ namespace WalkMateService
 		{
 			get
 			{
-				bool b;
 				lock (_statelock)
-					b = BitwiseByteOperations.GetBit (_state[0], 7);
-				return b;
+					return BitwiseByteOperations.GetBit (_state[0], 7);
 			}
 
 			set
@@ -159,7 +149,6 @@ namespace WalkMateService
 		{
 			get
 			{
-				DateTime r;
 				lock (_statelock)
 				{
 					// The hundredths count is scaled to milliseconds, for example BCD 0x42 gives
@@ -174,7 +163,7 @@ namespace WalkMateService
 					int d = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[5], 0x3f)); // day
 					// The two-bit year offset counts years since the last leap year, 0 to 3.
 					int o = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[5], 0xc0)); // offset
-					int n = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[6], 0x1f)); // month
+					int month = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_state[6], 0x1f));
 					int y = DateTime.UtcNow.Year;
 					// With the mask flag clear, the year is rebuilt by walking back from the
 					// current UTC year to the latest leap year that, with the offset added, is not
@@ -188,9 +177,8 @@ namespace WalkMateService
 							i--;
 						y = i + o;
 					}
-					r = new DateTime (y, n, d, h, m, s, ms, DateTimeKind.Utc);
+					return new DateTime (y, month, d, h, m, s, ms, DateTimeKind.Utc);
 				}
-				return r;
 			}
 
 			set
@@ -211,13 +199,13 @@ namespace WalkMateService
 					var h = value.Hour;
 					// Bit 7 of the hour byte holds the 12/24 setting and is read before being
 					// rewritten.
-					int mask = BitwiseByteOperations.GetBit (_state[4], 7) ? 1 : 0; // 12/24 flag
+					int twelvehour = BitwiseByteOperations.GetBit (_state[4], 7) ? 1 : 0; // 12/24 flag
 					int pmbit = h >= 12 ? 1 : 0; // check PM, noon included
-					if (mask > 0 && h > 12) // if 12 hour format is in use and hh is greater than 12
+					if (twelvehour > 0 && h > 12) // if 12 hour format is in use and hh is greater than 12
 						h -= 12; // convert to 12 hour format
 					BitwiseByteOperations.SetMaskedValue (ref _state[4], 0x3f, BitwiseByteOperations.IntToBCD (h));
 					// The top two hour bits become the 12/24 flag and the PM bit, in that order.
-					BitwiseByteOperations.SetMaskedValue (ref _state[4], 0xc0, (byte) ((mask << 1) | pmbit));
+					BitwiseByteOperations.SetMaskedValue (ref _state[4], 0xc0, (byte) ((twelvehour << 1) | pmbit));
 					BitwiseByteOperations.SetMaskedValue (ref _state[5], 0x3f, BitwiseByteOperations.IntToBCD (value.Day));
 					BitwiseByteOperations.SetMaskedValue (ref _state[5], 0xc0, BitwiseByteOperations.IntToBCD (y));
 					BitwiseByteOperations.SetMaskedValue (ref _state[6], 0x1f, BitwiseByteOperations.IntToBCD (value.Month));
@@ -239,7 +227,7 @@ namespace WalkMateService
 				_state = state;
 		}
 
-		internal enum FunctionMode : int
+		internal enum FunctionMode
 		{
 			RealtimeClock,
 			FiftyHertzClock,

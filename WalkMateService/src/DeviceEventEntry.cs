@@ -16,7 +16,7 @@ namespace WalkMateService
 			get
 			{
 				// Only minute, hour, day and month are stored; seconds are always zero.
-				int ss = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[4], 0x7f)); // minute
+				int minute = BitwiseByteOperations.BCDToInt (BitwiseByteOperations.GetMaskedValue (_data[4], 0x7f));
 				int h = BitwiseByteOperations.BCDToInt ((byte) (_data[5] & 0x3f)); // hour
 				if (BitwiseByteOperations.GetMaskedValue (_data[5], 0xc0) == 3 && h < 12)
 					h += 12; // check PM bit
@@ -32,7 +32,7 @@ namespace WalkMateService
 						i--;
 					y = i + o;
 				}
-				return new DateTime (y, m, d, h, ss, 0, DateTimeKind.Utc);
+				return new DateTime (y, m, d, h, minute, 0, DateTimeKind.Utc);
 			}
 		}
 
@@ -50,7 +50,7 @@ namespace WalkMateService
 		{
 			get
 			{
-				if (LBUSOperations._li)
+				if (LBUSOperations._littleendian)
 					return BitConverter.ToUInt32 (_data, 0);
 				else
 					return BitConverter.ToUInt32 (_data.Take(4).Reverse().ToArray(), 0);

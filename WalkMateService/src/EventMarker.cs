@@ -44,7 +44,7 @@ namespace WalkMateService
 		{
 			get
 			{
-				if (LBUSOperations._li)
+				if (LBUSOperations._littleendian)
 					return BitConverter.GetBytes (_data);
 				else
 					return BitConverter.GetBytes (_data).Reverse ().ToArray();
@@ -59,7 +59,7 @@ namespace WalkMateService
 		{
 			if (data == null)
 				data = new byte[2];
-			_data = BitConverter.ToUInt16 (LBUSOperations._li ? data : data.Reverse ().ToArray(), 0);
+			_data = BitConverter.ToUInt16 (LBUSOperations._littleendian ? data : data.Reverse ().ToArray(), 0);
 		}
 	}
 }

@@ -39,7 +39,7 @@ namespace WalkMateService
 		/// Multi-byte fields go on the wire low byte first; on big-endian hosts the BitConverter
 		/// bytes are reversed to match.
 		/// </summary>
-		internal static bool _li = System.BitConverter.IsLittleEndian;
+		internal static bool _littleendian = System.BitConverter.IsLittleEndian;
 
 		internal static class Ping
 		{
@@ -119,7 +119,7 @@ namespace WalkMateService
 			{
 				var l = new System.Collections.Generic.List<byte> (header);
 				// The 16-bit address is sent low byte first, so 0x1234 goes out as 0x34, 0x12.
-				l.AddRange (_li ? System.BitConverter.GetBytes (address) : System.BitConverter.GetBytes (address).Reverse ());
+				l.AddRange (_littleendian ? System.BitConverter.GetBytes (address) : System.BitConverter.GetBytes (address).Reverse ());
 				l.Add (count);
 				byte[] b = method (AddXorCS (l.ToArray ()));
 				if (b != null && b.Length == count + 1 && XorCSValid (b))
@@ -136,7 +136,7 @@ namespace WalkMateService
 			internal static byte[] Result (SendDelegate method, ushort address, byte[] data, bool verify = true)
 			{
 				var l = new System.Collections.Generic.List<byte> (header);
-				l.AddRange (_li ? System.BitConverter.GetBytes (address) : System.BitConverter.GetBytes (address).Reverse ());
+				l.AddRange (_littleendian ? System.BitConverter.GetBytes (address) : System.BitConverter.GetBytes (address).Reverse ());
 				l.Add ((byte) data.Length);
 				l.Add (XorCS (l.ToArray ()));
 				l.AddRange (data);

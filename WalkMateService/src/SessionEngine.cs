@@ -75,25 +75,25 @@ namespace WalkMateService
             {
                 ssl = new SslStream(c.GetStream(), false);
                 ssl.AuthenticateAsServer(_cert, false, SslProtocols.Tls12, false);
-                XElement m = MessageSocket.Receive(ssl);
-                DatabaseEngine.WalkMateDataContext.USERS_record u = _service._db.UserByLogin(m.Element("login").Value);
-                if (u == null || u.PASSWORD != m.Element("password").Value)
+                XElement message = MessageSocket.Receive(ssl);
+                DatabaseEngine.WalkMateDataContext.USERS_record user = _service._db.UserByLogin(message.Element("login").Value);
+                if (user == null || user.PASSWORD != message.Element("password").Value)
                 {
-                    MessageSocket r = new MessageSocket(Log, ssl, null, 1024);
-                    r.Send(new XElement("connect",
-                        new XElement("status", false), new XElement("exception", "Неверное имя или пароль."), m.Element("ack")));
-                    r.Close();
+                    MessageSocket reply = new MessageSocket(Log, ssl, null, 1024);
+                    reply.Send(new XElement("connect",
+                        new XElement("status", false), new XElement("exception", "Неверное имя или пароль."), message.Element("ack")));
+                    reply.Close();
                     c.Close();
                     return;
                 }
-                ClientSession s = new ClientSession(u, ssl, ((IPEndPoint)c.Client.RemoteEndPoint).Address, _service, m.Element("ack"), Log);
+                ClientSession session = new ClientSession(user, ssl, ((IPEndPoint)c.Client.RemoteEndPoint).Address, _service, message.Element("ack"), Log);
                 lock (_sessions)
                 {
                     _sessions.RemoveAll(item => !item.Active);
-                    _sessions.Add(s);
+                    _sessions.Add(session);
                 }
                 foreach (IDeviceAdapter a in _service._adapters.Where(item => item.DeviceConnected))
-                    s.QueueEvent(new SystemEventArgs(SystemEventType.ReaderOnline, a));
+                    session.QueueEvent(new SystemEventArgs(SystemEventType.ReaderOnline, a));
             }
             catch (Exception e)
             {

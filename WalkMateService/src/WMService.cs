@@ -49,12 +49,12 @@ namespace WalkMateService
          {
             _reportlicfail = true;
             //loading settings
-            string filename = string.Format("{0}\\Ixtalor\\WalkMate", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            string datafolder = string.Format("{0}\\Ixtalor\\WalkMate", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
 
-            if (!Directory.Exists(filename))
-               Directory.CreateDirectory(filename);
+            if (!Directory.Exists(datafolder))
+               Directory.CreateDirectory(datafolder);
 
-            _db = new DatabaseEngine(this.Log, string.Format("Provider=Microsoft.SQLSERVER.CE.OLEDB.4.0;Data Source={0}\\WalkMate.sdf", filename));
+            _db = new DatabaseEngine(this.Log, string.Format("Provider=Microsoft.SQLSERVER.CE.OLEDB.4.0;Data Source={0}\\WalkMate.sdf", datafolder));
 
             this.LoadSettings();
 
@@ -247,7 +247,7 @@ namespace WalkMateService
             if (adapter.DeviceTag != null)
                user_uuid = _db.UserUUIDForDevice(adapter.DeviceTag.Value);
 
-            _db.PutEvent(DateTime.UtcNow, 6, adapter.DeviceProcessed ? 1 : 6, null, adapter.DeviceTag, user_uuid, adapter.Name);
+            _db.PutEvent(DateTime.UtcNow, 6, adapter.DeviceProcessed ? (int)SystemEventLevel.Informational : 6, null, adapter.DeviceTag, user_uuid, adapter.Name);
             _se.PropagateEvent(new SystemEventArgs(adapter.DeviceProcessed ? SystemEventType.DeviceCompletedForSession : SystemEventType.DeviceDisconnected, adapter));
          }
          catch (Exception e)
@@ -295,7 +295,7 @@ namespace WalkMateService
 
                   if (rec != null)
                   {
-                     _db.PutEvent(DateTime.UtcNow, 4, 1, null, guid, user_uuid, adapter.Name);
+                     _db.PutEvent(DateTime.UtcNow, 4, (int)SystemEventLevel.Informational, null, guid, user_uuid, adapter.Name);
                      if (!_se.AdminConnected)
                      {
                         this.ProcessDeviceEvents(adapter);
@@ -308,7 +308,7 @@ namespace WalkMateService
                      string msg = string.Format("{0}, номер жезла - {1}", adapter.Name, number);
                      if (fordate != null)
                         msg += string.Format(", инициализация соответствует жезлу \"{0}\" номер {1}", fordate.NAME, fordate.NUMBER);
-                     _db.PutEvent(DateTime.UtcNow, 4, 5, null, guid, user_uuid, msg);
+                     _db.PutEvent(DateTime.UtcNow, 4, (int)SystemEventLevel.Notice, null, guid, user_uuid, msg);
                      if (!_se.AdminConnected)
                      {
                         adapter.DeviceProcessed = true;                        
@@ -390,7 +390,7 @@ namespace WalkMateService
 
             _db.PutDeviceInitTime(guid.Value, init);
 
-            _db.PutEvent(DateTime.UtcNow, 5, 1, null, guid, user_uuid, null);
+            _db.PutEvent(DateTime.UtcNow, (int)SystemEventType.DeviceInitialized, (int)SystemEventLevel.Informational, null, guid, user_uuid, null);
          }
          else
          {
@@ -593,14 +593,14 @@ namespace WalkMateService
          }
       }
 
-      internal void DevNumChange(byte o, byte n)
+      internal void DevNumChange(byte oldnumber, byte newnumber)
       {
          lock(this._devices)
          { 
             try
             {
-               _devices.Remove(o);
-               _devices.Add(n);
+               _devices.Remove(oldnumber);
+               _devices.Add(newnumber);
             }
             catch { }
          }
