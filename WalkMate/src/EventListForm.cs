@@ -17,7 +17,7 @@ namespace WalkMate
   /// </summary>
   public partial class EventListForm : Form
   {
-    private LogDelegate _l;
+    private LogDelegate _log;
     private MessageSocket _socket;
     private ServerRequests _requests;
     private DateTime _from;
@@ -48,7 +48,7 @@ namespace WalkMate
       {
         throw new ArgumentNullException();
       }
-      _l = l;
+      _log = l;
       _socket = socket;
       _from = fromUtc;
       _till = tillUtc;
@@ -138,9 +138,9 @@ namespace WalkMate
         return true;
       }
       StatusLabel.Text = String.Format("Ошибка получения данных:\n{0}", (string)reply.Element("exception"));
-      if (_l != null)
+      if (_log != null)
       {
-        _l(StatusLabel.Text, null, false);
+        _log(StatusLabel.Text, null, false);
       }
       return false;
     }

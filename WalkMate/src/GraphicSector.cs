@@ -54,8 +54,7 @@ namespace WalkMate
 					// Half the glyph size, so the line meets the box's middle. A vertex at (100,
 					// 40) has its centre at (105, 45).
 					int offset = 5;
-					Point p = this.Location; 
-					return new Point(p.X + offset, this.Location.Y + offset); 
+					return new Point(this.Location.X + offset, this.Location.Y + offset); 
 				} 
 
 			}
@@ -116,12 +115,12 @@ namespace WalkMate
 			}
 		}
 
-		private Point _md;
+		private Point _grab;
 
 		private void PickVertex(object sender, MouseEventArgs e)
 		{
 			// Grab offset inside the box, so dragging keeps the same point under the cursor.
-			_md = e.Location;
+			_grab = e.Location;
 		}
 
 		private void DragVertex(object sender, MouseEventArgs e)
@@ -132,18 +131,18 @@ namespace WalkMate
 				Control p = cb.Parent;
 				if (p != null && e.Button == MouseButtons.Left)
 				{
-					int nl = cb.Left + e.Location.X - _md.X;
+					int newleft = cb.Left + e.Location.X - _grab.X;
 					// Each axis is clamped on its own. A move past the parent edge on one axis
 					// still applies on the other.
-					if (nl >= 0 && nl <= p.ClientSize.Width - cb.Width)
+					if (newleft >= 0 && newleft <= p.ClientSize.Width - cb.Width)
 					{
-						cb.Left = nl;
+						cb.Left = newleft;
 					}
 
-					int nt = cb.Top + e.Location.Y - _md.Y;
-					if (nt >= 0 && nt <= p.ClientSize.Height - cb.Height)
+					int newtop = cb.Top + e.Location.Y - _grab.Y;
+					if (newtop >= 0 && newtop <= p.ClientSize.Height - cb.Height)
 					{
-						cb.Top = nt;
+						cb.Top = newtop;
 					}
 				}
 			}
@@ -272,7 +271,7 @@ namespace WalkMate
 
 							// An open route of c vertices gets c-1 lines, and a loop gets c. The
 							// last line of a loop runs back to the first vertex.
-							if (i < n || (i == n && loop != false))
+							if (i < n || (i == n && loop))
 							{
 								prev = new RouteLine(v.Center, v.Center);
 								v.StartOf = prev;
@@ -300,9 +299,8 @@ namespace WalkMate
 			
 		internal XElement SaveSector(XElement map, string newname)
 		{
-			XElement newmap = map;
 			// Single throws unless exactly one sector element has this UUID.
-			XElement existing = (from item in newmap.Elements("sector") where item.Element("uuid").Value == this.UUID.ToString() select item).Single();
+			XElement existing = (from item in map.Elements("sector") where item.Element("uuid").Value == this.UUID.ToString() select item).Single();
 			
 			// have to convert from PNG to JPG
 			using (MemoryStream ms = new MemoryStream())
@@ -322,17 +320,17 @@ namespace WalkMate
 			}
 			
 			(
-				from rts in newmap.Elements("rts") 
+				from rts in map.Elements("rts") 
 				where rts.Element("sector_uuid").Value == this.UUID.ToString()
 				select rts
 			).Remove();
 
 			foreach (RouteVertex v in _vertices)
 			{
-				newmap.Add(v.Xml);
+				map.Add(v.Xml);
 			}
 
-			return newmap;
+			return map;
 		}
 		
 		internal void InsertVertex(object sender)

@@ -21,7 +21,7 @@ namespace WalkMate
   {
     private const int ServicePort = 22352;
     private SynchronizationContext _uicontext;
-    private LogDelegate _l;
+    private LogDelegate _log;
     private MessageSocket.MessageDelegate _receiver;
     private MessageSocket _socket;
     private int _ack;
@@ -32,7 +32,7 @@ namespace WalkMate
     {
       InitializeComponent();
       _uicontext = SynchronizationContext.Current;
-      _l = l;
+      _log = l;
       _receiver = receiver;
     }
 
@@ -46,7 +46,7 @@ namespace WalkMate
         TcpClient tcp = new TcpClient(server, ServicePort);
         SslStream ssl = new SslStream(tcp.GetStream(), false, TrustedCertificate);
         ssl.AuthenticateAsClient(server);
-        _socket = new MessageSocket(_l, ssl, null, 1024);
+        _socket = new MessageSocket(_log, ssl, null, 1024);
         _socket.OnMessage += MessageCallback;
         _socket.OnMessage += _receiver;
         _ack = CommonStatic.RandomNatural();
@@ -60,7 +60,7 @@ namespace WalkMate
       }
       catch (Exception ex)
       {
-        _l("Ошибка подключения к службе", ex, false);
+        _log("Ошибка подключения к службе", ex, false);
         Refused(ex.Message);
       }
     }

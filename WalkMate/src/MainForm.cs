@@ -15,7 +15,7 @@ namespace WalkMate
   public partial class MainForm : Form
   {
     private SynchronizationContext _uicontext;
-    private LogDelegate _l;
+    private LogDelegate _log;
     private MessageSocket _socket;
     private ServerRequests _requests;
     private XElement _map;
@@ -26,7 +26,7 @@ namespace WalkMate
     {
       InitializeComponent();
       _uicontext = SynchronizationContext.Current;
-      _l = l;
+      _log = l;
     }
 
     internal void Start(MessageSocket socket)
@@ -61,7 +61,7 @@ namespace WalkMate
       }
       catch (Exception ex)
       {
-        _l("Ошибка обработки сообщения службы", ex, false);
+        _log("Ошибка обработки сообщения службы", ex, false);
       }
     }
 
@@ -107,7 +107,7 @@ namespace WalkMate
       }
       catch (Exception ex)
       {
-        _l("Ошибка удаления точки", ex, false);
+        _log("Ошибка удаления точки", ex, false);
       }
     }
 
@@ -139,7 +139,7 @@ namespace WalkMate
 
     private void ReportsBtn_Click(object sender, EventArgs e)
     {
-      using (ReportSelectForm form = new ReportSelectForm(_l, _socket))
+      using (ReportSelectForm form = new ReportSelectForm(_log, _socket))
       {
         form.ShowDialog(this);
       }
@@ -173,7 +173,7 @@ namespace WalkMate
 
     private void ShowRouteAdd(MessageSocketEventArgs device)
     {
-      using (RouteAddForm form = new RouteAddForm(_l, _socket, device))
+      using (RouteAddForm form = new RouteAddForm(_log, _socket, device))
       {
         if (form.ShowDialog(this) == DialogResult.OK)
         {
@@ -191,7 +191,7 @@ namespace WalkMate
       }
       catch (Exception ex)
       {
-        _l("Ошибка отключения от службы", ex, false);
+        _log("Ошибка отключения от службы", ex, false);
       }
     }
   }

@@ -28,9 +28,9 @@ namespace WalkMate
       }
     }
 
-    internal static void Log(String m, Exception e, bool s)
+    internal static void Log(String message, Exception e, bool showmethod)
     {
-      Console.Error.WriteLine(e == null ? m : String.Format("{0}: {1}", m, e.Message));
+      Console.Error.WriteLine(e == null ? message : String.Format("{0}: {1}", message, e.Message));
     }
   }
 }

@@ -22,8 +22,8 @@ namespace WalkMate
       this.SystemLogBtn = new System.Windows.Forms.Button();
       this.FromTimePicker = new System.Windows.Forms.DateTimePicker();
       this.TillTimePicker = new System.Windows.Forms.DateTimePicker();
-      this.label1 = new System.Windows.Forms.Label();
-      this.label2 = new System.Windows.Forms.Label();
+      this.FromLabel = new System.Windows.Forms.Label();
+      this.TillLabel = new System.Windows.Forms.Label();
       this.SuspendLayout();
       // 
       // RouteLogBtn
@@ -88,31 +88,31 @@ namespace WalkMate
       this.TillTimePicker.TabIndex = 5;
       this.TillTimePicker.ValueChanged += new System.EventHandler(this.TillTimePicker_ValueChanged);
       // 
-      // label1
+      // FromLabel
       // 
-      this.label1.AutoSize = true;
-      this.label1.Location = new System.Drawing.Point(12, 9);
-      this.label1.Name = "label1";
-      this.label1.Size = new System.Drawing.Size(117, 16);
-      this.label1.TabIndex = 6;
-      this.label1.Text = "Начало периода";
+      this.FromLabel.AutoSize = true;
+      this.FromLabel.Location = new System.Drawing.Point(12, 9);
+      this.FromLabel.Name = "FromLabel";
+      this.FromLabel.Size = new System.Drawing.Size(117, 16);
+      this.FromLabel.TabIndex = 6;
+      this.FromLabel.Text = "Начало периода";
       // 
-      // label2
+      // TillLabel
       // 
-      this.label2.AutoSize = true;
-      this.label2.Location = new System.Drawing.Point(12, 55);
-      this.label2.Name = "label2";
-      this.label2.Size = new System.Drawing.Size(107, 16);
-      this.label2.TabIndex = 7;
-      this.label2.Text = "Конец периода";
+      this.TillLabel.AutoSize = true;
+      this.TillLabel.Location = new System.Drawing.Point(12, 55);
+      this.TillLabel.Name = "TillLabel";
+      this.TillLabel.Size = new System.Drawing.Size(107, 16);
+      this.TillLabel.TabIndex = 7;
+      this.TillLabel.Text = "Конец периода";
       // 
       // ReportSelectForm
       // 
       this.AutoScaleDimensions = new System.Drawing.SizeF(8F, 16F);
       this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
       this.ClientSize = new System.Drawing.Size(291, 370);
-      this.Controls.Add(this.label2);
-      this.Controls.Add(this.label1);
+      this.Controls.Add(this.TillLabel);
+      this.Controls.Add(this.FromLabel);
       this.Controls.Add(this.TillTimePicker);
       this.Controls.Add(this.FromTimePicker);
       this.Controls.Add(this.SystemLogBtn);
@@ -138,7 +138,7 @@ namespace WalkMate
     private System.Windows.Forms.Button SystemLogBtn;
     private System.Windows.Forms.DateTimePicker FromTimePicker;
     private System.Windows.Forms.DateTimePicker TillTimePicker;
-    private System.Windows.Forms.Label label1;
-    private System.Windows.Forms.Label label2;
+    private System.Windows.Forms.Label FromLabel;
+    private System.Windows.Forms.Label TillLabel;
   }
 }

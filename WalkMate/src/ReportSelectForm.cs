@@ -9,10 +9,10 @@ namespace WalkMate
   public partial class ReportSelectForm : Form, ILoggedClass
   {
     private SynchronizationContext _uicontext;
-    private LogDelegate _l;
+    private LogDelegate _log;
     private MessageSocket _socket;
-    private bool fc;
-    private bool tc;
+    private bool _fromrounding;
+    private bool _tillrounding;
 
     public ReportSelectForm(LogDelegate l, MessageSocket socket)
     {
@@ -23,7 +23,7 @@ namespace WalkMate
 
       InitializeComponent();
       _uicontext = SynchronizationContext.Current;
-      _l = l;
+      _log = l;
       _socket = socket;
       // Snap the initial picker values at once, so a report opened without touching the pickers
       // still covers whole days.
@@ -34,13 +34,13 @@ namespace WalkMate
     /// <summary>
     /// Logging failures are swallowed so a broken log delegate cannot break a button handler.
     /// </summary>
-    public void Log(String m, Exception e = null, bool s = false)
+    public void Log(String message, Exception e = null, bool showmethod = false)
     {
       try
       {
-        if (_l != null)
+        if (_log != null)
         {
-          _l(m, e, s);
+          _log(message, e, showmethod);
         }
       }
       catch
@@ -53,7 +53,7 @@ namespace WalkMate
       try
       {
         // The pickers hold local time, and the report forms receive the range converted to UTC.
-        using (SelectRouteForm form = new SelectRouteForm(_l, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
+        using (SelectRouteForm form = new SelectRouteForm(_log, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
         {
           form.ShowDialog();
         }
@@ -68,7 +68,7 @@ namespace WalkMate
     { 
       try
       {
-        using (SelectUserForm form = new SelectUserForm(_l, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
+        using (SelectUserForm form = new SelectUserForm(_log, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
         {
           form.ShowDialog();
         }
@@ -83,7 +83,7 @@ namespace WalkMate
     {
       try
       {
-        using (SelectDeviceForm form = new SelectDeviceForm(_l, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
+        using (SelectDeviceForm form = new SelectDeviceForm(_log, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
         {
           form.ShowDialog();
         }
@@ -98,7 +98,7 @@ namespace WalkMate
     {
       try
       {
-        using (SystemLogForm form = new SystemLogForm(_l, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
+        using (SystemLogForm form = new SystemLogForm(_log, _socket, FromTimePicker.Value.ToUniversalTime(), TillTimePicker.Value.ToUniversalTime()))
         {
           form.ShowDialog();
         }
@@ -118,11 +118,11 @@ namespace WalkMate
     {
       // Setting Value inside ValueChanged raises the event again, and the flag stops that nested
       // call from recursing.
-      if (!this.fc)
+      if (!this._fromrounding)
       {
-        this.fc = true;
+        this._fromrounding = true;
         this.FromTimePicker.Value = this.FromTimePicker.Value.Date;
-        this.fc = false;
+        this._fromrounding = false;
       }
     }
 
@@ -134,13 +134,13 @@ namespace WalkMate
 
     private void RoundTill()
     {
-      if (!this.tc)
+      if (!this._tillrounding)
       {
-        this.tc = true;
+        this._tillrounding = true;
         // 86399 seconds is 23:59:59, so the end day is included: picking 5 March gives 5 March
         // 23:59:59.
         this.TillTimePicker.Value = this.TillTimePicker.Value.Date.AddSeconds(86399);
-        this.tc = false;
+        this._tillrounding = false;
       }
     }
   }

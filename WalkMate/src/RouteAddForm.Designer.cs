@@ -18,7 +18,7 @@ namespace WalkMate
       System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(RouteAddForm));
       this.NameTextBox = new System.Windows.Forms.TextBox();
       this.InfoLabel = new System.Windows.Forms.Label();
-      this.label1 = new System.Windows.Forms.Label();
+      this.NameLabel = new System.Windows.Forms.Label();
       this.NextBtn = new System.Windows.Forms.Button();
       this.SuspendLayout();
       // 
@@ -41,14 +41,14 @@ namespace WalkMate
       this.InfoLabel.TabIndex = 1;
       this.InfoLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
       // 
-      // label1
+      // NameLabel
       // 
-      this.label1.AutoSize = true;
-      this.label1.Location = new System.Drawing.Point(12, 91);
-      this.label1.Name = "label1";
-      this.label1.Size = new System.Drawing.Size(110, 13);
-      this.label1.TabIndex = 2;
-      this.label1.Text = "Название маршрута";
+      this.NameLabel.AutoSize = true;
+      this.NameLabel.Location = new System.Drawing.Point(12, 91);
+      this.NameLabel.Name = "NameLabel";
+      this.NameLabel.Size = new System.Drawing.Size(110, 13);
+      this.NameLabel.TabIndex = 2;
+      this.NameLabel.Text = "Название маршрута";
       // 
       // NextBtn
       // 
@@ -68,7 +68,7 @@ namespace WalkMate
       this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
       this.ClientSize = new System.Drawing.Size(326, 210);
       this.Controls.Add(this.NextBtn);
-      this.Controls.Add(this.label1);
+      this.Controls.Add(this.NameLabel);
       this.Controls.Add(this.InfoLabel);
       this.Controls.Add(this.NameTextBox);
       this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
@@ -86,7 +86,7 @@ namespace WalkMate
 
     private System.Windows.Forms.TextBox NameTextBox;
     private System.Windows.Forms.Label InfoLabel;
-    private System.Windows.Forms.Label label1;
+    private System.Windows.Forms.Label NameLabel;
     private System.Windows.Forms.Button NextBtn;
   }
 }

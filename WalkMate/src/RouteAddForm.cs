@@ -13,17 +13,17 @@ namespace WalkMate
   public partial class RouteAddForm : Form
   {
     private SynchronizationContext _uicontext;
-    private LogDelegate _l;
+    private LogDelegate _log;
     private MessageSocket _socket;
     private MessageSocketEventArgs _start;
-    private int _read;
-    private int _add;
+    private int _readack;
+    private int _addack;
     private XElement _route;
     
 
     /// <summary>
     /// Reads the route held on the device, then saves it under the typed name. Replies arrive on
-    /// the shared socket and are matched by the ack numbers in _read and _add.
+    /// the shared socket and are matched by the ack numbers in _readack and _addack.
     /// </summary>
     public RouteAddForm(LogDelegate l, MessageSocket socket, MessageSocketEventArgs start)
     {
@@ -34,7 +34,7 @@ namespace WalkMate
 
       InitializeComponent();
       _uicontext = SynchronizationContext.Current;
-      _l = l;
+      _log = l;
       _start = start;
       _socket = socket;
       // Unsubscribed in FormClosed; otherwise the shared socket keeps calling into a closed form.
@@ -73,7 +73,7 @@ namespace WalkMate
             case "ca":
               // Replies are matched by ack, so answers to other requests on the shared socket are
               // ignored.
-              if (int.Parse(xe.Element("ack").Value) == _read)
+              if (int.Parse(xe.Element("ack").Value) == _readack)
               {
                 if (bool.Parse(xe.Element("status").Value))
                 {
@@ -116,7 +116,7 @@ namespace WalkMate
 
               // Checked separately from the read ack, since the same reply type carries both
               // results.
-              if (int.Parse(xe.Element("ack").Value) == _add)
+              if (int.Parse(xe.Element("ack").Value) == _addack)
               {
                 if (bool.Parse(xe.Element("status").Value))
                 {
@@ -160,13 +160,13 @@ namespace WalkMate
       }
     }
 
-    public void Log(String m, Exception e = null, bool s = false)
+    public void Log(String message, Exception e = null, bool showmethod = false)
     {
       try
       {
-        if (_l != null)
+        if (_log != null)
         {
-          _l(m, e, s);
+          _log(message, e, showmethod);
         }
       }
       catch
@@ -201,9 +201,9 @@ namespace WalkMate
       // Tutorial errors are caught separately above so they cannot stop the read command.
       try
       {
-        _read = CommonStatic.RandomNatural();
+        _readack = CommonStatic.RandomNatural();
         _socket.Send(new XElement("routeread",
-          new XElement("ack", _read)));
+          new XElement("ack", _readack)));
         SetLabelText("Считывание маршрута...");
       }
       catch (Exception ex)
@@ -240,11 +240,11 @@ namespace WalkMate
               NextBtn.Enabled = false;
             }, null);
 
-          _add = CommonStatic.RandomNatural();
+          _addack = CommonStatic.RandomNatural();
           _socket.Send(new XElement("routeadd",
             new XElement("route", 
               new XElement("name", NameTextBox.Text), _route.Elements("pass")), 
-              new XElement("ack", _add)));
+              new XElement("ack", _addack)));
         }
       }
       catch (Exception ex)
